@@ -8,6 +8,8 @@ namespace BraneVio.ValdaLor
         public string Name;
         public BoxCollider Box;
         public bool Foot;
+        // The bone that carries the box.
+        public Transform Bone => Box.transform.parent;
     }
 
     /// <summary>

@@ -20,6 +20,10 @@ namespace BraneVio.ValdaLor
         public static UnitBlueprint Blueprint, Wobbler, IceGiant;
         public static float WobblerHeight, TargetHeight, IceHeight, IceMass;
         public static BepInEx.Logging.ManualLogSource Log;
+        // Helper is the blueprint the unit is built from; WaterAvailable says a water volume is on the field;
+        // ConsecutiveRun keeps the game running after a suite so another can follow.
+        public static UnitBlueprint Helper;
+        public static bool WaterAvailable, ConsecutiveRun;
         float scan;
         ShodaiBattleMusic battleMusic;
 
@@ -83,7 +87,7 @@ namespace BraneVio.ValdaLor
                 WhiteHeatDefense.Install();
                 ShodaiSelectionAudio.Initialize(gameObject);
                 PrepareVisual();
-                var tree = units.First(u => u.Name == "UNIT_SECRET_TREEGIANT");
+                var tree = Helper = units.First(u => u.Name == "UNIT_SECRET_TREEGIANT");
                 var icon = tree.Entity.GetSpriteIcon();
 
                 var faction = SLMATool.CreateFaction(

@@ -10,7 +10,7 @@ namespace BraneVio.ValdaLor
 {
     public sealed partial class ShodaiTest : MonoBehaviour
     {
-        private IEnumerator ExpandedHeadProjectileCheck()
+        private IEnumerator TestExpandedHeadHit()
         {
             // Colliders are synced first so the head bounds and raycast match the current pose.
             var head = creature.Parts.First(p=>p.Name=="Head").Box; Physics.SyncTransforms();
@@ -66,7 +66,7 @@ namespace BraneVio.ValdaLor
             Check(creature.BiteCount==1&&creature.StompCount==2&&creature.TailSweepCount==2,"bite follows exactly two stomp and tail sweep rounds");yield return new WaitForSeconds(2.45f);Capture("bite_preview.png");yield return new WaitForSeconds(.5f);Check(creature.LastBiteDamage==100000f,"bite actual mouth contact damage="+creature.LastBiteDamage);
         }
 
-        private IEnumerator RunRegression()
+        private IEnumerator Demo()
         {
             running = true; Record("DEMO_START");
             // Only the subject stays active, so the spawned dummies are its sole targets.

@@ -5,7 +5,7 @@ using Landfall.TABS;
 using UnityEngine;
 using MovementSystem;
 namespace BraneVio.ValdaLor{public sealed partial class ShodaiTest:MonoBehaviour
-{IEnumerator Start()
+{IEnumerator WhiteHeatDamageSuite()
 {Record("WHITE_HEAT_DAMAGE_SUITE_START");
 subject=Spawn(ShodaiPlugin.Blueprint,new Vector3(-12,Ground(new Vector3(-12,0,0))),Team.Red,1);
 for(int waits=0;waits<1000 && subject.GetComponent<ShodaiCreature>()==null;waits++)yield return null;

@@ -12,11 +12,12 @@ namespace BraneVio.ValdaLor
 {
     public sealed partial class ShodaiTest : MonoBehaviour
     {
+        private Unit targetUnit;
         /// <summary>
         /// Drives the whole white heat suite as one coroutine. Each Check records a named result,
         /// and the run ends by quitting the application.
         /// </summary>
-        private IEnumerator Run()
+        private IEnumerator WhiteHeatSuite()
         {
             Record("WHITE_HEAT_SUITE_START");
             subject = Spawn(ShodaiPlugin.Blueprint,

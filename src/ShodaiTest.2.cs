@@ -22,6 +22,7 @@ namespace BraneVio.ValdaLor
             File.AppendAllText(Root+"trait_report.txt", s+"\n");
             ShodaiPlugin.Log.LogInfo(s);
         }
+        private string last;
         private IEnumerator Start()
         {
             // Seeding last from the command file already on disk keeps a command left over from an

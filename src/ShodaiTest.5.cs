@@ -130,10 +130,8 @@ namespace BraneVio.ValdaLor
             Application.Quit(0);
         }
 
-        private IEnumerator BiteCase(string name, bool edge, bool moving)
+        private IEnumerator BiteCase(string name, bool edge, bool moving, bool giant, bool escapes, bool baseline)
         {
-            bool giant = name == "giant_target", escapes = name == "large_escaping_bite";
-            bool baseline = name == "biting_baseline";
             creature.HoldMovement = true;
             creature.ResetGait();
             SetProbeField(creature, "attackFoot", null);
@@ -215,7 +213,7 @@ namespace BraneVio.ValdaLor
             yield return new WaitForSeconds(0.15f);
         }
 
-        private IEnumerator ArmBites()
+        private IEnumerator BiteGameplayRegression()
         {
             Record("BITE_GAMEPLAY_REGRESSION_START");
             subject = Spawn(ShodaiPlugin.Blueprint, new Vector3(-12f, Ground(new Vector3(-12f, 0, 0)), 0), Team.Red, 1f);

@@ -218,4 +218,27 @@ public sealed partial class ShodaiTest : MonoBehaviour
         Record("FOOT_AUDIO_SUITE_PASS");
         Application.Quit(0);
     }
+
+    private IEnumerator MusicSuite()
+    {
+        Record("MUSIC_START");
+        ShodaiBattleMusic music = FindObjectOfType<ShodaiBattleMusic>();
+        AudioSource source = (AudioSource)typeof(ShodaiBattleMusic).GetField("source", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(music);
+        subject = Spawn(ShodaiPlugin.Blueprint, new Vector3(-12f, Ground(new Vector3(-12f, 0f, 0f)), 0f), Team.Red, 1f);
+        for (int i = 0; i < 1000 && subject.GetComponent<ShodaiCreature>() == null; i++)
+            yield return null;
+        creature = subject.GetComponent<ShodaiCreature>();
+        creature.HoldMovement = true;
+        yield return new WaitForSeconds(0.3f);
+        Check(source.clip != null && source.loop && source.spatialBlend == 0f && !source.isPlaying, "battle music decoded as a looping 2D track and silent during placement");
+        ServiceLocator.GetService<GameStateManager>().EnterBattleState();
+        // The plugin refreshes the music every 0.1 s of unscaled time.
+        yield return new WaitForSeconds(0.3f);
+        Check(source.isPlaying, "battle music plays while a living Godzilla fights");
+        subject.data.health = 0f;
+        yield return new WaitForSeconds(0.3f);
+        Check(!source.isPlaying, "battle music stops when no living Godzilla remains");
+        Record("MUSIC_PASS");
+        Application.Quit(0);
+    }
 }

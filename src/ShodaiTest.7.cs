@@ -15,7 +15,7 @@ namespace BraneVio.ValdaLor
 {
     public sealed partial class ShodaiTest : MonoBehaviour
     {
-        private IEnumerator Suite()
+        private IEnumerator HeightScaleSuite()
         {
             Record("HEIGHT_SCALE_SUITE_START");
             subject = Spawn(ShodaiPlugin.Blueprint, new Vector3(-12f, Ground(new Vector3(-12f,0,0)), 0f), Team.Red, 1f);

@@ -373,7 +373,7 @@ namespace BraneVio.ValdaLor
             Unit bird = Spawn(catalog.First(b => b.Name == "UNIT_VIKING_VALKYRIE"), far + Vector3.up * 35, Team.Blue, 1f);
             bird.data.health = bird.data.maxHealth = 500000;
             AirTargetPin pin;
-            yield return Start(SettleAirTarget(bird, out pin));
+            yield return SettleAirTarget(bird, out pin);
             typeof(ShodaiCreature).GetMethod("FinishAirAction", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(creature, new object[] { false });
             SetProbeField(creature, "airChainStep", 1);
             var agentField = typeof(ShodaiCreature).GetField("agent", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -386,7 +386,7 @@ namespace BraneVio.ValdaLor
             Check(SelectAirProbe(new[] { bird }) == bird, "mature air counter target");
             for (var i = 0; i < 70; i++)
             {
-                pin.Shift();
+                pin.Shift(Vector3.zero);
                 creature.ScanForEnemies();
                 yield return CheckPursuit(bird, busySpeed, "mature counter run " + i, wasFacingSuppressed);
             }
@@ -397,7 +397,7 @@ namespace BraneVio.ValdaLor
             // limit is 2000 calls, after which exhausted stays false and the check fails.
             for (var i = 0; i < 2000 && !exhausted; i++) exhausted = !(bool)stamina.Invoke(creature, new object[] { 1 });
             Check(exhausted && creature.AirPursuitExhausted && CurrentStatus() == 0, "mature air pursuit reaches true exhaustion");
-            pin.Shift();
+            pin.Shift(Vector3.zero);
             creature.ScanForEnemies();
             yield return CheckPursuit(bird, recoverySpeed, "exhausted run", wasFacingSuppressed);
             // 2.6 s is just past the 2.5 s recovery that the next check expects to have ended.
@@ -428,7 +428,7 @@ namespace BraneVio.ValdaLor
             far.y = Ground(far);
             Unit bird = Spawn(catalog.First(b => b.Name == "UNIT_VIKING_VALKYRIE"), far + Vector3.up * 35, Team.Blue, 1f);
             bird.data.health = bird.data.maxHealth = 500000;
-            yield return Start(SettleAirTarget(bird, out _));
+            yield return SettleAirTarget(bird, out _);
             // This wait has no deadline and continues until the creature picks the bird as its
             // pursuit target.
             yield return new WaitUntil(() => creature.AirPursuitTarget == bird);
@@ -529,7 +529,7 @@ namespace BraneVio.ValdaLor
             far.y = Ground(far);
             Unit bird = Spawn(catalog.First(b => b.Name == "UNIT_VIKING_VALKYRIE"), far + Vector3.up * 35, Team.Blue, 1f);
             bird.data.health = bird.data.maxHealth = 500000;
-            yield return Start(SettleAirTarget(bird, out _));
+            yield return SettleAirTarget(bird, out _);
             typeof(ShodaiCreature).GetMethod("FinishAirAction", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(creature, new object[] { false });
             SetProbeField(creature, "airChainStep", 1);
             typeof(ShodaiCreature).GetField("airTime", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(creature, 0f);
@@ -737,7 +737,7 @@ namespace BraneVio.ValdaLor
             var target = Spawn(catalog.First(b => b.Name == "UNIT_VIKING_VALKYRIE"), new Vector3(-12, Ground(new Vector3(-12, 0, 0)) + 10, 2),
                 Team.Blue, 1f);
             target.data.health = target.data.maxHealth = 500000;
-            yield return Start(SettleAirTarget(target, out _));
+            yield return SettleAirTarget(target, out _);
             // Baseline ratio of the target's top speed to the creature's base chase speed. The
             // committed modifier later multiplies it by 1.75, giving 2.5 × 1.75 = 4.375.
             Check(Mathf.Abs(target.data.maxSpeed / creature.BaseChaseSpeed - 2.5f) < 0.01f,
@@ -769,6 +769,7 @@ namespace BraneVio.ValdaLor
             float previousDamage = creature.LastAirClawDamage;
             double castEnd = 0;
             double lastFrame = 0;
+            bool polishSeen = false, defenseChainSeen = false;
             var phaseField = typeof(ShodaiCreature).GetField("airPhase", BindingFlags.Instance | BindingFlags.NonPublic);
             // Time.time counts from game start, so this loop ends at 12 s of game time no matter
             // when the suite began.
@@ -952,6 +953,8 @@ namespace BraneVio.ValdaLor
             yield return new WaitForSeconds(0.35f);
             CheckAirPoseCoverage("pre-catch");
             CheckLeashedAirPoseCoverage("pre-catch");
+            bool outgoingAttack = creature.CombatTarget == target;
+            Transform outgoingMouth = animatorJaw;
             Check(outgoingAttack && outgoingMouth != null, "catch labels outgoing work and marks near mouth");
             var catchProbe = (AirAttackAnimationProbe)typeof(ShodaiCreature).GetField("airBiteJawProbe",
                 BindingFlags.Instance | BindingFlags.NonPublic).GetValue(creature);
@@ -975,6 +978,7 @@ namespace BraneVio.ValdaLor
                     catchProbe.jaw.localRotation * catchProbe.TongueBackDirection) - 90f) <= 2.5f,
                 "catch marker is a fixture-backed descending 58-degree mouth");
             Vector3 throwRest = target.agent.position;
+            Vector3 start = creature.Body.position;
             bool drift = true;
             Vector3 driftRest = Vector3.zero;
             for (int i = 0; i < 4; i++)

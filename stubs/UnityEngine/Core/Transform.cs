@@ -11,13 +11,13 @@ namespace UnityEngine
         internal Transform par;
         internal List<Transform> children = new List<Transform>();
         // World pose cache; a dirty transform has only dirty descendants.
-        Vector3 wp; Quaternion wr; Matrix4x4 wm, wi; bool dirty = true, invOk;
+        Vector3 wp, wls; Quaternion wr; Matrix4x4 wm, wi; bool dirty = true, invOk, lsOk;
         internal Transform() { }
 
         internal void Dirty(bool force)
         {
             if (dirty && !force) return;
-            dirty = true; invOk = false;
+            dirty = true; invOk = lsOk = false;
             var c = children; for (int i = 0; i < c.Count; i++) c[i].Dirty(false);
         }
         void Ensure()
@@ -63,8 +63,9 @@ namespace UnityEngine
             get
             {
                 if (par == null) return ls;
-                Ensure(); var m = wm; var q = Quaternion.Inverse(wr);
-                return new Vector3((q * new Vector3(m.m00, m.m10, m.m20)).x, (q * new Vector3(m.m01, m.m11, m.m21)).y, (q * new Vector3(m.m02, m.m12, m.m22)).z);
+                Ensure(); if (lsOk) return wls;
+                var m = wm; var q = Quaternion.Inverse(wr); lsOk = true;
+                return wls = new Vector3((q * new Vector3(m.m00, m.m10, m.m20)).x, (q * new Vector3(m.m01, m.m11, m.m21)).y, (q * new Vector3(m.m02, m.m12, m.m22)).z);
             }
         }
         public Matrix4x4 localToWorldMatrix { get { Ensure(); return wm; } }

@@ -9,7 +9,7 @@ using UnityEngine;
 
 /// <summary>Scenarios that need a hand inside the process: each boots as the example host does,
 /// sets up what its test needs, plays commands and prints what it read.</summary>
-public static class Scenarios
+public static partial class Scenarios
 {
     const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
@@ -56,6 +56,97 @@ public static class Scenarios
         int before = Units().Count;
         Host.LoadPlugin();
         Print($"KEPT {Table()[new DatabaseID(54195411)].Name} units={Units().Count - before}");
+        return 0;
+    }
+
+    /// <summary>Gives a unit the health to outlast what the scenario needs of it.</summary>
+    static Unit Tough(Unit unit, float health) { unit.data.health = unit.data.maxHealth = health; return unit; }
+
+    static void Frames(float seconds, Action each)
+    {
+        float end = Time.time + seconds;
+        while (Time.time < end && !EngineLoop.QuitRequested) { EngineLoop.Frame(); each(); }
+    }
+
+    // Jobs 5 and 10 rules: who the roar silences, and when.
+    public static int Silence(string[] args)
+    {
+        Boot();
+        Play("spawn ShodaiGoji 1954 (25.2x Wobbler) red 0 -60", "run 1");
+        var enemy = Tough(Spawn("UNIT_SECRET_TREEGIANT", Team.Blue, 80, 80), 1e6f);
+        var ally = Tough(Spawn("UNIT_SECRET_TREEGIANT", Team.Red, -80, 80), 1e6f);
+        var target = Tough(Spawn("UNIT_SECRET_TREEGIANT", Team.Red, 80, -80), 1e6f);
+        var foe = Tough(Spawn("UNIT_SECRET_TREEGIANT", Team.Blue, -80, -80), 1e6f);
+        void Hit(string when)
+        {
+            float a = target.data.health, b = foe.data.health;
+            target.data.healthHandler.TakeDamage(100f, Vector3.forward, enemy);
+            foe.data.healthHandler.TakeDamage(100f, Vector3.forward, ally);
+            Print($"{when} enemyHit={a - target.data.health} allyHit={b - foe.data.health} roaring={Creature().Roaring}");
+        }
+        Hit("PLACEMENT");
+        Play("battle", "run 3");
+        Hit("ROAR");
+        Play("run 12");
+        Hit("AFTER");
+        return 0;
+    }
+
+    // Job 6 rules: one foot hit per contact, and the Ice Giant's height as the limit.
+    public static int Feet(string[] args)
+    {
+        Boot();
+        Play("spawn ShodaiGoji 1954 (25.2x Wobbler) red 0 0", "run 1");
+        var creature = Creature();
+        var foot = creature.Parts.First(p => p.Foot);
+        var low = Tough(Spawn("UNIT_TRIBAL_CLUB", Team.Blue, 200, 200), 1e6f);
+        var tall = Tough(Spawn("UNIT_SECRET_ICEGIANT", Team.Blue, 220, 200), 1e6f);
+        tall.transform.localScale *= 1.2f;
+        Play("battle", "run 2");
+        foreach (var unit in new[] { low, tall })
+        {
+            float before = unit.data.health;
+            var box = foot.Box.bounds;
+            foreach (var rig in unit.GetComponentsInChildren<Rigidbody>()) rig.isKinematic = true;
+            unit.transform.position = new Vector3(box.center.x, 0f, box.center.z);
+            Play("run 3");
+            Print($"{unit.unitBlueprint.Name} footDamage={before - unit.data.health}");
+        }
+        return 0;
+    }
+
+    /// <summary>Prints every change of health that a TakeDamage call makes:
+    /// DAMAGE name team amount type.</summary>
+    static void WatchDamage() =>
+        new Harmony("tests.watch").Patch(AccessTools.Method(typeof(HealthHandler), nameof(HealthHandler.TakeDamage)),
+            prefix: new HarmonyMethod(typeof(Scenarios), nameof(Before)) { priority = Priority.Last },
+            postfix: new HarmonyMethod(typeof(Scenarios), nameof(After)));
+    static void Before(HealthHandler __instance, out float __state) => __state = __instance.GetComponent<Unit>().data.health;
+    static void After(HealthHandler __instance, float __state, DamageType __3)
+    {
+        var unit = __instance.GetComponent<Unit>();
+        if (unit.data.health != __state) Print($"DAMAGE {unit.unitBlueprint.Name} {unit.Team} {__state - unit.data.health} {__3} t={Time.time:F2}");
+    }
+
+    // Job 7: the attack cycle against a blocker, and the seismic wave.
+    public static int Attacks(string[] args)
+    {
+        Boot();
+        WatchDamage();
+        Play("spawn ShodaiGoji 1954 (25.2x Wobbler) red 0 -60");
+        Tough(Spawn("UNIT_SECRET_TREEGIANT", Team.Blue, 0, -20), 1e7f);
+        Play("run 1", "battle");
+        var creature = Creature();
+        int stomps = 0, tails = 0, bites = 0;
+        var order = new List<string>();
+        Frames(150f, () =>
+        {
+            if (creature.StompCount > stomps) { stomps = creature.StompCount; order.Add("stomp"); }
+            if (creature.TailSweepCount > tails) { tails = creature.TailSweepCount; order.Add("tail"); }
+            if (creature.BiteCount > bites) { bites = creature.BiteCount; order.Add("bite"); }
+        });
+        Print("ORDER " + string.Join(",", order));
+        Print($"LAST stomp={creature.LastStompDamage} tail={creature.LastTailDamage} bite={creature.LastBiteDamage} roars={creature.RoarCount}");
         return 0;
     }
 }

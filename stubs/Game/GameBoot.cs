@@ -132,7 +132,7 @@ namespace Landfall.TABS
             return !float.IsNegativeInfinity(height);
         }
 
-        // A 2.0-tall body: hip (main rig), torso, head, feet and hands as kinematic rigidbodies, a weapon in the
+        // A 2.0-tall body, no wider than its hip (.25 either side of the main rig): hip (main rig), torso, head, feet and hands as kinematic rigidbodies, a weapon in the
         // right hand, and the placement boxes. The prefab is kept inactive.
         static GameObject BuildPrefab(string name, int flight, bool ranged, bool rider, float mass, float damage)
         {
@@ -157,12 +157,12 @@ namespace Landfall.TABS
                 return rig;
             }
             data.mainRig = data.hip = Part("Hip", new Vector3(0f, 1f, 0f), new Vector3(.5f, .35f, .3f), 10f / 35f, false);
-            data.torso = Part("Torso", new Vector3(0f, 1.4f, 0f), new Vector3(.55f, .45f, .3f), 10f / 35f, false).transform;
+            data.torso = Part("Torso", new Vector3(0f, 1.4f, 0f), new Vector3(.46f, .45f, .3f), 10f / 35f, false).transform;
             data.head = Part("Head", new Vector3(0f, 1.8f, 0f), new Vector3(.4f, .4f, .4f), 5f / 35f, true).transform;
-            data.footLeft = Part("FootLeft", new Vector3(-.15f, .1f, 0f), new Vector3(.16f, .2f, .3f), 3f / 35f, false).transform;
-            data.footRight = Part("FootRight", new Vector3(.15f, .1f, 0f), new Vector3(.16f, .2f, .3f), 3f / 35f, false).transform;
-            data.leftHand = Part("HandLeft", new Vector3(-.42f, 1.1f, 0f), new Vector3(.18f, .18f, .18f), 2f / 35f, true).transform;
-            data.rightHand = Part("HandRight", new Vector3(.42f, 1.1f, 0f), new Vector3(.18f, .18f, .18f), 2f / 35f, true).transform;
+            data.footLeft = Part("FootLeft", new Vector3(-.14f, .1f, .05f), new Vector3(.14f, .2f, .3f), 3f / 35f, false).transform;
+            data.footRight = Part("FootRight", new Vector3(.14f, .1f, .05f), new Vector3(.14f, .2f, .3f), 3f / 35f, false).transform;
+            data.leftHand = Part("HandLeft", new Vector3(-.15f, 1.15f, .25f), new Vector3(.16f, .16f, .16f), 2f / 35f, true).transform;
+            data.rightHand = Part("HandRight", new Vector3(.15f, 1.15f, .25f), new Vector3(.16f, .16f, .16f), 2f / 35f, true).transform;
             if (rider) data.hip.gameObject.AddComponent<RagdollRider>();
             holder.Init(rigs.ToArray(), colliders.ToArray());
 

@@ -166,6 +166,7 @@ public sealed partial class ShodaiTest : MonoBehaviour
 
     private IEnumerator SeismicSuite()
     {
+        Record("SEISMIC_OPTIMIZATION_SUITE_START");
         subject = Spawn(ShodaiPlugin.Blueprint, new Vector3(-80f, Ground(new Vector3(-80f, 0f, -80f)), -80f), Team.Red, 1f);
         for (int frame = 0; frame < 1500 && subject.GetComponent<ShodaiCreature>() == null; frame++)
             yield return null;

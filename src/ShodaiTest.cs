@@ -40,6 +40,7 @@ namespace BraneVio.ValdaLor
 
         private IEnumerator AirApproachSuite()
         {
+            Record("AIR_APPROACH_START");
             // The unit list is a field read by reflection with both public and non-public flags,
             // so it is found at either visibility. The cast throws if the field holds a different
             // type.
@@ -499,6 +500,7 @@ namespace BraneVio.ValdaLor
         /// </summary>
         private IEnumerator AirInspectSuite()
         {
+            Record("AIR_INSPECT_START");
             var catalog = ((List<UnitBlueprint>)LandfallUnitDatabase.GetDatabase().GetType().GetField("Units",
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(LandfallUnitDatabase.GetDatabase()));
             int i = 0;
@@ -727,6 +729,7 @@ namespace BraneVio.ValdaLor
 
         private IEnumerator ArmVisualSuite()
         {
+            Record("AIR_VISUAL_START");
             var catalog = ((List<UnitBlueprint>)LandfallUnitDatabase.GetDatabase().GetType().GetField("Units",
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(LandfallUnitDatabase.GetDatabase()));
             subject = Spawn(ShodaiPlugin.Blueprint, new Vector3(-12, Ground(new Vector3(-12, 0, 0)), 0), Team.Red, 1f);

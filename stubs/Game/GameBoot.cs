@@ -132,7 +132,7 @@ namespace Landfall.TABS
             return !float.IsNegativeInfinity(height);
         }
 
-        // A 2.0-tall body, no wider than its hip (.25 either side of the main rig): hip (main rig), torso, head, feet and hands as kinematic rigidbodies, a weapon in the
+        // A 2.0-tall body within .25 of the main rig's vertical axis: hip (main rig) and torso capsules, head, feet and hands as kinematic rigidbodies, a weapon in the
         // right hand, and the placement boxes. The prefab is kept inactive.
         static GameObject BuildPrefab(string name, int flight, bool ranged, bool rider, float mass, float damage)
         {
@@ -144,31 +144,32 @@ namespace Landfall.TABS
             unit.api = root.AddComponent<UnitAPI>(); unit.agent = root.AddComponent<UnitAgent>();
             data.challengeComponent = root.AddComponent<ChallengeComponent>();
             var rigs = new List<Rigidbody>(); var colliders = new List<Collider>();
-            Rigidbody Part(string part, Vector3 at, Vector3 size, float share, bool ball)
+            Rigidbody Part(string part, Vector3 at, Vector3 size, float share, int shape)
             {
                 var go = new GameObject(part) { layer = 8 };
                 go.transform.SetParent(root.transform, false); go.transform.localPosition = at;
                 var rig = go.AddComponent<Rigidbody>(); rig.mass = mass * share; rig.isKinematic = true;
                 go.AddComponent<RagdollPart>();
                 Collider c;
-                if (ball) { var s = go.AddComponent<SphereCollider>(); s.radius = size.x * .5f; c = s; }
+                if (shape == 1) { var s = go.AddComponent<SphereCollider>(); s.radius = size.x * .5f; c = s; }
+                else if (shape == 2) { var k = go.AddComponent<CapsuleCollider>(); k.radius = size.x * .5f; k.height = size.y; c = k; }
                 else { var b = go.AddComponent<BoxCollider>(); b.size = size; c = b; }
                 rigs.Add(rig); colliders.Add(c);
                 return rig;
             }
-            data.mainRig = data.hip = Part("Hip", new Vector3(0f, 1f, 0f), new Vector3(.5f, .35f, .3f), 10f / 35f, false);
-            data.torso = Part("Torso", new Vector3(0f, 1.4f, 0f), new Vector3(.46f, .45f, .3f), 10f / 35f, false).transform;
-            data.head = Part("Head", new Vector3(0f, 1.8f, 0f), new Vector3(.4f, .4f, .4f), 5f / 35f, true).transform;
-            data.footLeft = Part("FootLeft", new Vector3(-.14f, .1f, .05f), new Vector3(.14f, .2f, .3f), 3f / 35f, false).transform;
-            data.footRight = Part("FootRight", new Vector3(.14f, .1f, .05f), new Vector3(.14f, .2f, .3f), 3f / 35f, false).transform;
-            data.leftHand = Part("HandLeft", new Vector3(-.15f, 1.15f, .25f), new Vector3(.16f, .16f, .16f), 2f / 35f, true).transform;
-            data.rightHand = Part("HandRight", new Vector3(.15f, 1.15f, .25f), new Vector3(.16f, .16f, .16f), 2f / 35f, true).transform;
+            data.mainRig = data.hip = Part("Hip", new Vector3(0f, 1f, 0f), new Vector3(.5f, .6f, .5f), 10f / 35f, 2);
+            data.torso = Part("Torso", new Vector3(0f, 1.4f, 0f), new Vector3(.44f, .5f, .44f), 10f / 35f, 2).transform;
+            data.head = Part("Head", new Vector3(0f, 1.8f, 0f), new Vector3(.4f, .4f, .4f), 5f / 35f, 1).transform;
+            data.footLeft = Part("FootLeft", new Vector3(-.12f, .1f, .05f), new Vector3(.12f, .2f, .25f), 3f / 35f, 0).transform;
+            data.footRight = Part("FootRight", new Vector3(.12f, .1f, .05f), new Vector3(.12f, .2f, .25f), 3f / 35f, 0).transform;
+            data.leftHand = Part("HandLeft", new Vector3(-.12f, 1.15f, .12f), new Vector3(.16f, .16f, .16f), 2f / 35f, 1).transform;
+            data.rightHand = Part("HandRight", new Vector3(.12f, 1.15f, .12f), new Vector3(.16f, .16f, .16f), 2f / 35f, 1).transform;
             if (rider) data.hip.gameObject.AddComponent<RagdollRider>();
             holder.Init(rigs.ToArray(), colliders.ToArray());
 
             var weapon = new GameObject(ranged ? "Bow" : "Club") { layer = 8 };
-            weapon.transform.SetParent(data.rightHand, false); weapon.transform.localPosition = new Vector3(0f, .3f, .1f);
-            weapon.AddComponent<BoxCollider>().size = new Vector3(.08f, .6f, .08f);
+            weapon.transform.SetParent(data.rightHand, false); weapon.transform.localPosition = new Vector3(0f, .3f, 0f);
+            weapon.AddComponent<BoxCollider>().size = new Vector3(.06f, .6f, .06f);
             Weapon w = ranged ? weapon.AddComponent<RangeWeapon>() : weapon.AddComponent<MeleeWeapon>();
             w.damage = damage; w.reach = ranged ? 30f : 1.5f; w.cooldown = ranged ? 1.5f : 1f;
             handler.rightWeapon = w;

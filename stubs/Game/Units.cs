@@ -96,8 +96,9 @@ namespace Landfall.TABS
             else if (!unit.frozen && flat.sqrMagnitude > 1e-6f)
             {
                 float step = Mathf.Min(unit.data.maxSpeed * (unit.unitBlueprint != null ? unit.unitBlueprint.movementSpeedMuiltiplier : 1f) * Time.fixedDeltaTime, distance - reach * .9f);
-                transform.rotation = Quaternion.LookRotation(flat);
-                transform.position += flat.normalized * step;
+                // Turns about the body, so a body thrown away from its root is not swung round it.
+                var turn = Quaternion.LookRotation(flat) * Quaternion.Inverse(transform.rotation);
+                transform.SetPositionAndRotation(from + turn * (transform.position - from) + flat.normalized * step, turn * transform.rotation);
                 unit.data.currentVelocity = flat.normalized * (step / Time.fixedDeltaTime);
             }
         }

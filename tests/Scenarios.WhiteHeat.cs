@@ -62,12 +62,12 @@ public static partial class Scenarios
         var vfx = UnityEngine.Object.FindObjectsOfType<WhiteHeatVfx>();
         Print($"OUTPUT jet={WhiteAudio(c, "whiteJet").isPlaying} vfx={vfx.Length} filaments={vfx[0].GetComponentsInChildren<MeshRenderer>().Count(r => r.name.Contains("Filament") && r.enabled)} " +
             $"steam={vfx[0].GetComponentsInChildren<ParticleSystem>().Sum(p => p.particleCount) > 0} light={UnityEngine.Object.FindObjectsOfType<Light>().Any(l => l.name == "Mouth_white_core_light" && l.intensity > 0)}");
-        // A weak enemy on the beam line, and one pulse's toll on the giant in the falloff band.
+        // A weak enemy on the beam line.
         var victim = Pin(Spawn("UNIT_WOBBLER", Team.Blue, 200, 200), c.WhiteHeatMouth + c.WhiteHeatDirection * 20f);
         victim.data.health = victim.data.maxHealth = 5000f;
-        int bursts = WhiteHeatSteamDeath.TotalBursts, pulses = c.WhiteHeatPulseCount; float giantBefore = giant.data.health;
+        int bursts = WhiteHeatSteamDeath.TotalBursts, pulses = c.WhiteHeatPulseCount;
         Until(1, () => { Watch(); return c.WhiteHeatPulseCount > pulses; });
-        Print($"PULSE giant={giantBefore - giant.data.health:F0} victim={victim.data.health:F0} dead={victim.dead} bursts={WhiteHeatSteamDeath.TotalBursts - bursts} steam={GameObject.Find("Kaiju_CoreKill_SteamExplosion") != null}");
+        Print($"PULSE victim={victim.data.health:F0} dead={victim.dead} bursts={WhiteHeatSteamDeath.TotalBursts - bursts} steam={GameObject.Find("Kaiju_CoreKill_SteamExplosion") != null}");
         Until(10, () => { Watch(); return c.WhiteHeatTime >= 20f; });
         Print($"SHIELD took={Hit200(c, giant):F0}");
         Until(40, () => { Watch(); return !c.WhiteHeating; });

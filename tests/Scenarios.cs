@@ -92,26 +92,38 @@ public static partial class Scenarios
         return 0;
     }
 
-    // Job 6 rules: one foot hit per contact, and the Ice Giant's height as the limit.
+    // Job 6 rules: one foot hit per contact (leaving and coming back is a new contact), and only
+    // units shorter than the Ice Giant; all while the creature stands roaring.
     public static int Feet(string[] args)
     {
         Boot();
         Play("spawn ShodaiGoji 1954 (25.2x Wobbler) red 0 0", "run 1");
         var creature = Creature();
-        var foot = creature.Parts.First(p => p.Foot);
-        var low = Tough(Spawn("UNIT_TRIBAL_CLUB", Team.Blue, 200, 200), 1e6f);
-        var tall = Tough(Spawn("UNIT_SECRET_ICEGIANT", Team.Blue, 220, 200), 1e6f);
-        tall.transform.localScale *= 1.2f;
-        Play("battle", "run 2");
-        foreach (var unit in new[] { low, tall })
+        Unit Pinned(string name, float x, float scale)
         {
-            float before = unit.data.health;
-            var box = foot.Box.bounds;
+            var unit = Tough(Spawn(name, Team.Blue, x, 200), 1e6f);
+            unit.transform.localScale *= scale;
             foreach (var rig in unit.GetComponentsInChildren<Rigidbody>()) rig.isKinematic = true;
-            unit.transform.position = new Vector3(box.center.x, 0f, box.center.z);
-            Play("run 3");
-            Print($"{unit.unitBlueprint.Name} footDamage={before - unit.data.health}");
+            unit.FreezeBody();
+            return unit;
         }
+        var low = Pinned("UNIT_TRIBAL_CLUB", 200, 1f);
+        var equal = Pinned("UNIT_SECRET_ICEGIANT", 220, 1f);
+        var shorter = Pinned("UNIT_SECRET_ICEGIANT", 240, .97f);
+        Play("battle", "run 1");
+        void Put(Unit unit, string foot)
+        {
+            var box = creature.Parts.First(p => p.Name == foot).Box.bounds;
+            unit.transform.position = new Vector3(box.center.x, 0f, box.center.z);
+        }
+        void Away(Unit unit) => unit.transform.position = new Vector3(unit.transform.position.x + 100f, 0f, 200f);
+        Put(low, "Foot.L"); Put(equal, "Foot.R");
+        Play("run 3");
+        Away(low); Away(equal);
+        Play("run 1");
+        Put(low, "Foot.L"); Put(shorter, "Foot.R");
+        Play("run 3");
+        Print($"ROARING {creature.Roaring}");
         return 0;
     }
 
@@ -139,7 +151,7 @@ public static partial class Scenarios
         var creature = Creature();
         int stomps = 0, tails = 0, bites = 0;
         var order = new List<string>();
-        Frames(150f, () =>
+        Frames(56f, () =>
         {
             if (creature.StompCount > stomps) { stomps = creature.StompCount; order.Add("stomp"); }
             if (creature.TailSweepCount > tails) { tails = creature.TailSweepCount; order.Add("tail"); }

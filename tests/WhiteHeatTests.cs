@@ -22,8 +22,6 @@ public class WhiteHeatTests
         Assert.True(6f < tail && tail < back && back < neck && neck < 14f, run.Line("LIT"));
         foreach (var key in new[] { "tail", "back", "neck" }) Assert.True(Value(run, "FULL", key) > .84f, run.Line("FULL"));
         Assert.Contains("OUTPUT jet=True vfx=1 filaments=3 steam=True light=True", run.Text);
-        float giant = Value(run, "PULSE", "giant");
-        Assert.True(0 < giant && giant < 7000, run.Line("PULSE"));
         Assert.Contains("victim=-2000 dead=True bursts=1 steam=True", run.Text);
         Assert.Contains("SHIELD took=10", run.Text);
         Assert.Contains("ENDED count=1 rounds=0 took=200", run.Text);

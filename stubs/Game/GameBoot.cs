@@ -13,7 +13,7 @@ namespace Landfall.TABS
         // name, size multiplier, health, flight (0 none, 1 Wings, 2 Fly, 3 balloon), ranged
         static readonly (string name, float size, float health, int flight, bool ranged)[] named =
         {
-            ("UNIT_TRIBAL_CLUB", 1f, 100f, 0, false), ("UNIT_WOBBLER", 1f, 80f, 0, false), ("UNIT_SWORDSMAN", 1f, 150f, 0, false),
+            ("UNIT_TRIBAL_CLUB", 1f, 4000f, 0, false), ("UNIT_WOBBLER", 1f, 80f, 0, false), ("UNIT_SWORDSMAN", 1f, 150f, 0, false),
             ("UNIT_VIKING_RIDER_TEST", 1.2f, 300f, 0, false), ("UNIT_VIKING_VALKYRIE", 1f, 200f, 1, false), ("UNIT_WUMBOLIAN_S2", 1.1f, 150f, 0, false),
             ("UNIT_SECRET_ICEGIANT", 3.5563798f, 3000f, 0, false), ("UNIT_SECRET_TREEGIANT", 3f, 3000f, 0, false),
             ("UNIT_SECRET_BANSHEE", 1f, 150f, 2, false), ("UNIT_SECRET_WITCH", 1f, 120f, 2, true), ("SUBUNITS_CROW", .5f, 20f, 1, false),

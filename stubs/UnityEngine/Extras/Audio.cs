@@ -77,9 +77,6 @@ namespace UnityEngine
         public UnityEngine.Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
         public float time { get => t; set => t = c != null ? Mathf.Clamp(value, 0, c.length) : 0; }
         public bool isPlaying => playing && !paused || shots.Count > 0;
-        // Plain counters for checks: one-shots started, and the last one-shot clip.
-        public int oneShotCount { get; private set; }
-        public AudioClip lastOneShot { get; private set; }
 
         public void Play() { if (c == null) return; playing = true; paused = false; }
         public void Stop() { playing = paused = false; t = 0; shots.Clear(); }
@@ -89,7 +86,7 @@ namespace UnityEngine
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null) return;
-            shots.Add(clip.length); oneShotCount++; lastOneShot = clip;
+            shots.Add(clip.length);
         }
 
         internal override void OnComponentAdded() { all.Add(this); if (playOnAwake && c != null) playing = true; }

@@ -106,7 +106,11 @@ public static class Host
             Execute(line.Trim());
         }
         if (args.Contains("--shodai-test"))
+        {
             while (!EngineLoop.QuitRequested && Time.unscaledTime < 7200f) EngineLoop.Run(1f);
+            // A suite stopped by a failed check never quits.
+            if (!EngineLoop.QuitRequested) return 1;
+        }
         Console.Out.Flush();
         return EngineLoop.ExitCode;
     }

@@ -33,13 +33,13 @@ public static partial class Scenarios
         return 0;
     }
 
-    // Job 8: a flyer 90 ahead is chased, caught and thrown; the grip lets go 2.2 s after the
+    // Job 8: a flyer 99 ahead is chased, caught and thrown; the grip lets go 2.2 s after the
     // throw, or at once when the captor dies ("captor").
     public static int AirRelease(string[] args)
     {
         Boot();
         Play("spawn ShodaiGoji 1954 (25.2x Wobbler) red 0 -60", "run 1");
-        var flyer = Tough(Spawn(Valkyrie, Team.Blue, 90, -60), 1e6f);
+        var flyer = Tough(Spawn(Valkyrie, Team.Blue, 99, -60), 1e6f);
         Play("battle");
         var c = Creature();
         float ratio = 0, end = Time.time + 40f;

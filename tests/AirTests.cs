@@ -8,8 +8,9 @@ public class AirTests
     public void ExampleCreatureChasesCatchesAndThrowsAValkyrie()
     {
         // Spawned after the opening roar, whose pulses would kill it first.
-        var run = Play.Example("spawn ShodaiGoji 1954 (25.2x Wobbler) red 0 -60\nbattle\nrun 13\nspawn UNIT_VIKING_VALKYRIE blue 90 -60\nrun 25\nstatus\nquit\n");
+        var run = Play.Example("spawn FOO red 0 0\nspawn ShodaiGoji 1954 (25.2x Wobbler) red 0 -60\nbattle\nrun 13\nspawn UNIT_VIKING_VALKYRIE blue 90 -60\nrun 25\nstatus\nquit\n");
         var log = run.Lines.ToList();
+        Assert.Contains("UNKNOWN FOO", run.Text);
         int start = log.FindIndex(l => l.Contains("AIR_ATTACK_START mode=Bite")), catchAt = log.FindIndex(l => l.Contains("AIR_BITE_CATCH damage=30000")),
             thrown = log.FindIndex(l => l.Contains("AIR_THROW speed=39"));
         Assert.True(start >= 0 && start < catchAt && catchAt < thrown, run.Text);

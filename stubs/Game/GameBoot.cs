@@ -102,7 +102,9 @@ namespace Landfall.TABS
 
         public static Unit Spawn(string blueprintName, Team team, Vector3 position)
         {
-            Find(blueprintName).Spawn(position, Quaternion.Euler(0f, team == Team.Red ? 90f : -90f, 0f), team, out var unit);
+            var blueprint = Find(blueprintName);
+            if (blueprint == null) return null;
+            blueprint.Spawn(position, Quaternion.Euler(0f, team == Team.Red ? 90f : -90f, 0f), team, out var unit);
             return unit;
         }
 

@@ -122,7 +122,7 @@ namespace BraneVio.ValdaLor
         private static void CursorChanged(PlacementCursor __instance,
             Landfall.TABS.UnitBlueprint __0)
         {
-            if(__0==ShodaiPlugin.Blueprint) ApplyCursor(__instance);
+            if(ShodaiPlugin.Blueprint!=null && __0==ShodaiPlugin.Blueprint) ApplyCursor(__instance);
         }
 
         /// <summary>

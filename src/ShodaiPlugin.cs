@@ -117,7 +117,7 @@ namespace BraneVio.ValdaLor
                 // multiplier.
                 Blueprint.minSizeRandom = 0.99999f;
                 Blueprint.maxSizeRandom = 1.00001f;
-                Blueprint.health = 25000f;
+                Blueprint.health = Health;
                 Blueprint.forceCost = 1000000;
                 Blueprint.RightWeapon = null;
                 Blueprint.LeftWeapon = null;

@@ -489,7 +489,7 @@ namespace BraneVio.ValdaLor
             yield return new WaitForSeconds(2.6f);
             SetProbeField(creature, "speed", 12f);
             yield return new WaitForFixedUpdate();
-            Check(Mathf.Abs(creature.CurrentSpeed - 0.9f) < 0.01f, "recovery keeps the limp 0.6 gait even with close wobblers");
+            Check(Mathf.Abs(creature.CurrentSpeed - 0.6f) < 0.01f, "recovery keeps the limp 0.6 gait even with close wobblers");
             Record("AIR_SPEED_PASS");
             Application.Quit(0);
         }
@@ -614,7 +614,7 @@ namespace BraneVio.ValdaLor
             // The loop ends on a bite, a catch, the bird dropping below height 1, or 3 s passing.
             // The check after it requires that no catch happened and the bird stayed up.
             float catchDeadline = Time.time + 3;
-            while (creature.AirBiteCount == 0 && creature.AirCatchCount == 0 && bird.agent.position.y < 1 && Time.time < catchDeadline) yield return new WaitForFixedUpdate();
+            while (creature.AirBiteCount == 0 && creature.AirCatchCount == 0 && bird.agent.position.y >= 1 && Time.time < catchDeadline) yield return new WaitForFixedUpdate();
             yield return new WaitForSeconds(0.04f);
             Check(creature.AirCatchCount == 0 && bird.agent.position.y >= 1, "unbitten air target is not held as a toy");
             Vector3 launch = bird.agent.position;
@@ -759,6 +759,7 @@ namespace BraneVio.ValdaLor
             Transform animatorJaw = creature.Head.Find("jaw");
             jawRestRotation = animatorJaw.localRotation;
             jawProbeRestHead = creature.Head.localPosition;
+            Vector3 jawRestScale = jawProbe.jaw.localScale;
             Check(Quaternion.Angle(animatorJaw.localRotation, jawRestRotation) < 0.01f,
                 "claw jaw probe leaves firing jaw at rest");
 
@@ -836,7 +837,7 @@ namespace BraneVio.ValdaLor
                         peakHeadDelta = Vector3.Distance(jawProbe.restJawLocalPosition, jawProbe.jaw.localPosition);
                     }
                     else if (animationProgress < 0.05f) jawProbe.LateUpdate();
-                    Check(jawProbe.jaw.localScale == jawProbe.jaw.localScale, "claw jaw probe leaves jaw scale alone");
+                    Check(jawProbe.jaw.localScale == jawRestScale, "claw jaw probe leaves jaw scale alone");
                     if (polishSeen && previousClawCount == 0)
                     {
                         if (previousDamage == 20000)
@@ -860,15 +861,16 @@ namespace BraneVio.ValdaLor
                     {
                         castEnd = Time.timeAsDouble;
                         AirBosses.Apply(1);
-                        // Apply(1) is called once here and the same values are checked again
-                        // below. This shows a second application leaves the multipliers and the
-                        // 4.375 ratio unchanged.
+                        // Apply(1) is called a second time before the same values are checked
+                        // again below. This shows a second application leaves the multipliers and
+                        // the 4.375 ratio unchanged.
                         Check(creature.ChaseSpeedMultiplier == 1.75f
                             && creature.ChaseLockSpeedMultiplier == 1.75f
                             && creature.ChargeLockSpeedMultiplier == 3.5f
                             && creature.CombatSightMultiplier == 2.1f
                             && Mathf.Abs(target.data.maxSpeed / creature.BaseChaseSpeed - 4.375f) < 0.01f,
                             "fully committed non-retreating Godzilla inherits complete bas speed and detection");
+                        AirBosses.Apply(1);
                         Check(creature.ChaseSpeedMultiplier == 1.75f
                             && creature.ChaseLockSpeedMultiplier == 1.75f
                             && creature.ChargeLockSpeedMultiplier == 3.5f
@@ -920,7 +922,7 @@ namespace BraneVio.ValdaLor
                         victim.gameObject.SetActive(false);
                         creature.HoldMovement = false;
                     }
-                    else if (polishSeen)
+                    else if (defenseChainSeen)
                     {
                         Check(Mathf.Abs(creature.CurrentSpeed - 3) < 0.01f, "flat air board resumes at 3");
                         Check(Time.timeAsDouble >= castEnd + ShodaiCreature.AirDefense[2].EndLag,

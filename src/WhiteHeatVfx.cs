@@ -38,7 +38,7 @@ namespace BraneVio.ValdaLor
         /// </summary>
         private ParticleSystem.Particle[] clipBuffer = new ParticleSystem.Particle[1800];
         public Vector3 Origin { get { return origin; } }
-        public int LiveParticles { get { return mouth.particleCount + body.particleCount + outer.particleCount + impact.particleCount + dust.particleCount; } }
+        public int LiveParticles { get { return mouth.particleCount + body.particleCount + outer.particleCount + impact.particleCount + dust.particleCount + burn.particleCount; } }
 
         public void Initialize(Transform headBone)
         {

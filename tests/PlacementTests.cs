@@ -27,6 +27,15 @@ public class PlacementTests
     }
 
     [Fact]
+    public void ClearedBrushKeepsPlacementWorkingWhenRegistrationFailed()
+    {
+        var run = Play.Scenario("PlaceUnregistered");
+        Assert.Contains("Registration failed", run.Text);
+        Assert.Equal(2, run.Count("PLACED UNIT_WOBBLER"));
+        Assert.Equal(0, run.Code);
+    }
+
+    [Fact]
     public void SelectingTheCreaturePlaysItsVoiceInsteadOfTheGamesVocal()
     {
         var run = Play.Scenario("VoiceSelect");

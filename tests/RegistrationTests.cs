@@ -6,12 +6,14 @@ public class RegistrationTests
     [Fact]
     public void ExampleLoadsAudioAndRegistersTheUnit()
     {
-        var run = Play.Example("");
+        var run = Play.Example("spawn ShodaiGoji 1954 (25.2x Wobbler) red 0 -60\nstatus\nquit\n");
         Assert.True(run.Has("Kaiju project 0.2.0 BETA"), run.Text);
         foreach (var name in new[] { "Godzilla_1962-1975_SFX.ogg", "Godzilla_1950s_Blocked_Roar.ogg", "Kaiju_Showa_Footstep_Heavy.ogg",
             "WhiteHeat_Breath.ogg", "WhiteHeat_Steam.ogg", "Godzilla_Battle_M1.mp3" })
             Assert.True(run.Has("AUDIO_READY resource=" + name), run.Text);
         Assert.Contains("FIRST_TRAIT_REGISTERED hp=2500000 attack=20000", run.Text);
+        // Before its body is built, the unit already spawns with the blueprint's health.
+        Assert.Contains("health=2500000 dead=False", run.Line("UNIT ShodaiGoji"));
         Assert.DoesNotContain("Registration failed", run.Text);
     }
 

@@ -45,6 +45,19 @@ public static partial class Scenarios
         return 0;
     }
 
+    // Job 3 rule: registration that stops before the blueprint is made (no tree giant to build it
+    // from) leaves the cursor patches in place; clearing the brush must not break placement.
+    public static int PlaceUnregistered(string[] args)
+    {
+        Host.BootGame();
+        Units().RemoveAll(u => u.Name == "UNIT_SECRET_TREEGIANT");
+        Host.LoadPlugin();
+        Play("place UNIT_WOBBLER 200 200");
+        ServiceLocator.GetService<GameModeService>().CurrentGameMode.Brush.SetBrushUnit(new DatabaseID(0));
+        Play("run 0.5", "place UNIT_WOBBLER 210 200");
+        return 0;
+    }
+
     static void PrintVoice(string when)
     {
         var source = ShodaiSelectionAudio.Source;

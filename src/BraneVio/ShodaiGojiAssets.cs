@@ -136,21 +136,22 @@ namespace BraneVio
         }
         /// <summary>
         /// The root stays inactive while the hierarchy is built and is activated only once it is
-        /// complete. On any failure the partly built root is destroyed and the exception is
-        /// rethrown.
+        /// complete. On any failure the partly built root and the assets made so far are destroyed
+        /// and the exception is rethrown.
         /// </summary>
         public static GameObject CreateVisual(Transform parent=null)
         {
             var root=new GameObject("BraneVio_Visual");
             root.SetActive(false);
+            AssetLifetime life=null;
             try
             {
             root.transform.SetParent(parent,false);
-            var alb=Texture("Charcoal_Albedo.png",false);
-            var normal=PackedNormal();
-            var surface=Texture("Scale_Surface.png",true);
-            var life=root.AddComponent<AssetLifetime>();
-            life.Textures=new[]{alb,normal,surface};
+            life=root.AddComponent<AssetLifetime>();
+            life.Textures=new Texture2D[3];
+            var alb=life.Textures[0]=Texture("Charcoal_Albedo.png",false);
+            var normal=life.Textures[1]=PackedNormal();
+            var surface=life.Textures[2]=Texture("Scale_Surface.png",true);
             using(var raw=Resource("BraneVio.tabsmesh"))
             using(var r=new BinaryReader(raw))
             {
@@ -225,7 +226,8 @@ namespace BraneVio
             root.SetActive(true);
             return root;
             }
-            catch{UnityEngine.Object.Destroy(root);throw;}
+            // The root was never active, so the lifetime gets no OnDestroy of its own.
+            catch{if(life!=null) life.OnDestroy();UnityEngine.Object.Destroy(root);throw;}
         }
 
         public static AnimationClip CreateHeavyWalkClip()
@@ -422,7 +424,7 @@ namespace BraneVio
         /// Runtime-created meshes, materials and textures are not freed with the GameObject, so
         /// they are destroyed here.
         /// </summary>
-        private void OnDestroy()
+        internal void OnDestroy()
         {
             if(Meshes!=null) foreach(var m in Meshes) if(m) UnityEngine.Object.Destroy(m);
             if(Materials!=null) foreach(var m in Materials) if(m) UnityEngine.Object.Destroy(m);

@@ -42,8 +42,8 @@ namespace BraneVio.ValdaLor
         public static bool IsSilenced(Unit unit)
         {
             if (unit == null || sources.Count == 0 || !ShodaiCreature.Battle) return false;
-            foreach (var overwhelm in sources)
-                if (overwhelm != null && overwhelm.isActiveAndEnabled && overwhelm.Unit != null && !overwhelm.Unit.dead && overwhelm.Unit.Team != unit.Team) return true;
+            foreach (var source in sources)
+                if (source != null && source.isActiveAndEnabled && source.Unit != null && !source.Unit.dead && source.Unit.Team != unit.Team) return true;
             return false;
         }
         static bool AllowAttack(Component __instance)
@@ -54,8 +54,8 @@ namespace BraneVio.ValdaLor
             // spawner.
             if (unit == null)
             {
-                var owned = __instance.GetComponentInParent<TeamHolder>();
-                if (owned != null && owned.spawner != null) unit = owned.spawner.GetComponentInParent<Unit>();
+                var teamHolder = __instance.GetComponentInParent<TeamHolder>();
+                if (teamHolder != null && teamHolder.spawner != null) unit = teamHolder.spawner.GetComponentInParent<Unit>();
             }
             return !IsSilenced(unit);
         }
@@ -203,7 +203,7 @@ namespace BraneVio.ValdaLor
         }
         static bool TryPlay(SoundPlayer player)
         {
-            if (Source == null || !Placement()) return false;
+            if (Source == null || !IsPlacing()) return false;
             int index; var clip = Choose(out index);
             if (clip == null) return false;
             // The mixer group is copied only once, from the first native source that has one.
@@ -226,7 +226,7 @@ namespace BraneVio.ValdaLor
             index = 0;
             return ShodaiRoarAudio.BlockedClip;
         }
-        static bool Placement()
+        static bool IsPlacing()
         {
             // An unregistered service counts as "not placing".
             try { var state = ServiceLocator.GetService<Landfall.TABS.GameState.GameStateManager>(); return state != null && state.GameState == Landfall.TABS.GameState.GameState.Placements; }
@@ -239,7 +239,7 @@ namespace BraneVio.ValdaLor
         public static void Tick()
         {
             if (Source == null || !Source.isPlaying) return;
-            if (!Placement()) { Stop(); return; }
+            if (!IsPlacing()) { Stop(); return; }
             try { var service = ServiceLocator.GetService<GameModeService>(); if (service != null && service.CurrentGameMode != null && service.CurrentGameMode.Brush != null && service.CurrentGameMode.Brush.UnitToSpawn != Blueprint) Stop(); }
             catch (KeyNotFoundException) { Stop(); }
         }
@@ -261,14 +261,14 @@ namespace BraneVio.ValdaLor
     {
         Rigidbody[] rigs;
         Vector3[] points;
-        Quaternion[] angles;
+        Quaternion[] rotations;
         Unit owner;
         void Awake()
         {
             owner = GetComponent<Unit>();
             rigs = GetComponentsInChildren<Rigidbody>();
             points = rigs.Select(r => r.position).ToArray();
-            angles = rigs.Select(r => r.rotation).ToArray();
+            rotations = rigs.Select(r => r.rotation).ToArray();
             foreach (var rig in rigs) rig.isKinematic = true;
         }
         void Start()
@@ -317,7 +317,7 @@ namespace BraneVio.ValdaLor
                     if (alive)
                     {
                         rigs[i].position = points[i];
-                        rigs[i].rotation = angles[i];
+                        rigs[i].rotation = rotations[i];
                     }
                 }
         }

@@ -79,7 +79,7 @@ namespace BraneVio.ValdaLor
         static class WaveTargets
         {
             static readonly FieldInfo teamField = typeof(Unit).GetField("m_teamSystem", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            static List<Unit> native;
+            static List<Unit> teamUnits;
             static readonly List<TargetEntry> targets = new List<TargetEntry>(256);
             static readonly List<Collider> colliders = new List<Collider>(32);
             static readonly Dictionary<Unit, bool> ground = new Dictionary<Unit, bool>();
@@ -87,15 +87,15 @@ namespace BraneVio.ValdaLor
             static float tick = float.NaN;
 
             /// <summary>
-            /// native is static. Each Bind replaces it, and if reflection finds nothing the earlier
+            /// teamUnits is static. Each Bind replaces it, and if reflection finds nothing the earlier
             /// list stays. With no list, Snapshot searches the whole scene.
             /// </summary>
             public static void Bind(Unit unit)
             {
-                var team = teamField == null ? null : teamField.GetValue(unit);
-                if (team == null) return;
-                var method = team.GetType().GetMethod("GetAllUnits");
-                if (method != null) native = method.Invoke(team, null) as List<Unit>;
+                var teamSystem = teamField == null ? null : teamField.GetValue(unit);
+                if (teamSystem == null) return;
+                var method = teamSystem.GetType().GetMethod("GetAllUnits");
+                if (method != null) teamUnits = method.Invoke(teamSystem, null) as List<Unit>;
             }
             public static List<TargetEntry> Snapshot()
             {
@@ -105,7 +105,7 @@ namespace BraneVio.ValdaLor
                 tick = Time.fixedTime;
                 targets.Clear(); ground.Clear();
                 SeismicWave.RosterBuilds++;
-                if (native != null) for (var i = 0; i < native.Count; i++) Add(native[i]);
+                if (teamUnits != null) for (var i = 0; i < teamUnits.Count; i++) Add(teamUnits[i]);
                 else { SeismicWave.SceneSearches++; foreach (var u in Object.FindObjectsOfType<Unit>()) Add(u); }
                 return targets;
             }

@@ -27,8 +27,7 @@ namespace BraneVio.ValdaLor
         public void Refresh(Landfall.TABS.Unit[] units)
         {
             if (source == null || source.clip == null) return;
-            bool battle = ShodaiCreature.Battle;
-            if (battle)
+            if (ShodaiCreature.Battle)
                 foreach (Landfall.TABS.Unit unit in units)
                     if (unit.unitBlueprint == ShodaiPlugin.Blueprint && unit.isActiveAndEnabled && !unit.dead && unit.data != null && !unit.data.Dead && unit.data.health > 0f)
                     {

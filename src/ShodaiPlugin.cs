@@ -20,9 +20,9 @@ namespace BraneVio.ValdaLor
         public static UnitBlueprint Blueprint, Wobbler, IceGiant;
         public static float WobblerHeight, TargetHeight, IceHeight, IceMass;
         public static BepInEx.Logging.ManualLogSource Log;
-        // Helper is the blueprint the unit is built from; WaterAvailable says a water volume is on the field;
+        // TreeGiant is the blueprint the unit is built from; WaterAvailable says a water volume is on the field;
         // ConsecutiveRun keeps the game running after a suite so another can follow.
-        public static UnitBlueprint Helper;
+        public static UnitBlueprint TreeGiant;
         public static bool WaterAvailable, ConsecutiveRun;
         float scan;
         ShodaiBattleMusic battleMusic;
@@ -60,8 +60,8 @@ namespace BraneVio.ValdaLor
             {
                 Wobbler = units.First(u => u.Name == "UNIT_TRIBAL_CLUB");
                 IceGiant = units.First(u => u.Name == "UNIT_SECRET_ICEGIANT");
-                var ghostBounds = Geometry.Measure(Wobbler.UnitBase);
-                WobblerHeight = ghostBounds.size.y;
+                var wobblerBounds = Geometry.Measure(Wobbler.UnitBase);
+                WobblerHeight = wobblerBounds.size.y;
                 // With a measured Wobbler height of 2.0, the target is 2.0 * 25.2 = 50.4 world
                 // units.
                 TargetHeight = WobblerHeight * HeightInWobblers;
@@ -87,7 +87,7 @@ namespace BraneVio.ValdaLor
                 WhiteHeatDefense.Install();
                 ShodaiSelectionAudio.Initialize(gameObject);
                 PrepareVisual();
-                var tree = Helper = units.First(u => u.Name == "UNIT_SECRET_TREEGIANT");
+                var tree = TreeGiant = units.First(u => u.Name == "UNIT_SECRET_TREEGIANT");
                 var icon = tree.Entity.GetSpriteIcon();
 
                 var faction = SLMATool.CreateFaction(

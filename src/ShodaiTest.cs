@@ -880,7 +880,7 @@ namespace BraneVio.ValdaLor
 
                         // The victim spawns and its rider is captured before the modifier is
                         // removed, so the later check can compare the same rider instance.
-                        var victim = Spawn(ShodaiPlugin.Helper, subject.transform.position + Vector3.right * 3, Team.Blue, 1f);
+                        var victim = Spawn(ShodaiPlugin.TreeGiant, subject.transform.position + Vector3.right * 3, Team.Blue, 1f);
                         var victimRider = (Object)victim.data.mainRig.GetComponentInChildren<RagdollRider>();
                         // Removing the modifier must return every multiplier to exactly 1 and the
                         // speed ratio to the 2.5 baseline.

@@ -79,11 +79,11 @@ namespace BraneVio.ValdaLor
                 cloud.GetComponent<ParticleSystemRenderer>().sharedMaterial = rayMaterial;
             }
             ApplyRayBrightness();
-            var li = new GameObject("Mouth_white_core_light"); li.transform.SetParent(head, false);
-            glow = li.AddComponent<Light>(); glow.type = LightType.Point; glow.color = new Color(1f, .98f, .92f); glow.shadows = LightShadows.None; glow.range = 12; glow.intensity = 0;
+            var lightObject = new GameObject("Mouth_white_core_light"); lightObject.transform.SetParent(head, false);
+            glow = lightObject.AddComponent<Light>(); glow.type = LightType.Point; glow.color = new Color(1f, .98f, .92f); glow.shadows = LightShadows.None; glow.range = 12; glow.intensity = 0;
             // The collider is removed at once so the sphere never takes part in physics queries.
-            var dot = GameObject.CreatePrimitive(PrimitiveType.Sphere); UnityEngine.Object.DestroyImmediate(dot.GetComponent<Collider>()); mouthCore = dot.transform; mouthCore.SetParent(head, false); mouthMat = new Material(coreMat);
-            dot.GetComponent<MeshRenderer>().sharedMaterial = mouthMat; dot.name = "White_hot_oral_core";
+            var coreSphere = GameObject.CreatePrimitive(PrimitiveType.Sphere); UnityEngine.Object.DestroyImmediate(coreSphere.GetComponent<Collider>()); mouthCore = coreSphere.transform; mouthCore.SetParent(head, false); mouthMat = new Material(coreMat);
+            coreSphere.GetComponent<MeshRenderer>().sharedMaterial = mouthMat; coreSphere.name = "White_hot_oral_core";
         }
 
         private void ApplyRayBrightness()
@@ -134,13 +134,13 @@ namespace BraneVio.ValdaLor
             clock = time; origin = mouthPosition; axis = direction.normalized; length = distance; hit = impactPoint; scale = worldScale; hasHit = collision; residualLocal = head.InverseTransformPoint(origin);
             // Timeline in seconds: charge rises from 0 to 14, the beam ignites between 14 and
             // 14.32, and strength fades out between 45 and 47.5.
-            charge = Mathf.SmoothStep(0, 1, Mathf.InverseLerp(0, 14, time));
-            strength = Mathf.SmoothStep(0, 1, Mathf.InverseLerp(14f, 14.32f, time)) * (1 - Mathf.SmoothStep(0, 1, Mathf.InverseLerp(45, 47.5f, time)));
+            charge = Mathf.SmoothStep(0, 1, Mathf.InverseLerp(0, ShodaiCreature.WhiteHeatStart, time));
+            strength = Mathf.SmoothStep(0, 1, Mathf.InverseLerp(ShodaiCreature.WhiteHeatStart, 14.32f, time)) * (1 - Mathf.SmoothStep(0, 1, Mathf.InverseLerp(ShodaiCreature.WhiteHeatEnd, ShodaiCreature.WhiteHeatEmissionEnd, time)));
             glow.transform.position = origin - axis * .6f; glow.range = scale * 2f; glow.intensity = (charge * 1.3f + strength * 2f) * (1 - Mathf.InverseLerp(45, 50, time));
             // The core is a child of the head, so world size is divided by the head's scale. The
             // 0.001 floor prevents a division by zero.
             mouthCore.position = origin - axis * scale * .1f; mouthCore.localScale = Vector3.one * (scale * .4f * charge * (1 - Mathf.InverseLerp(45, 48, time))) / Mathf.Max(.001f, head.lossyScale.x);
-            mouthMat.color = new Color(1f, .99f, .94f, Mathf.SmoothStep(0, .9f, Mathf.InverseLerp(6, 14, time)) * (1 - Mathf.InverseLerp(45, 48, time)));
+            mouthMat.color = new Color(1f, .99f, .94f, Mathf.SmoothStep(0, .9f, Mathf.InverseLerp(ShodaiCreature.WhiteHeatWarmup, ShodaiCreature.WhiteHeatStart, time)) * (1 - Mathf.InverseLerp(45, 48, time)));
             // Emission advances by one fixed step per call. The per-second rates in Tick hold only
             // if Drive is called once per physics step.
             Tick(Time.fixedDeltaTime);
@@ -153,7 +153,7 @@ namespace BraneVio.ValdaLor
             var side = Vector3.Cross(axis, Vector3.up); if (side.sqrMagnitude < .01f) side = Vector3.Cross(axis, Vector3.right); side.Normalize(); var up = Vector3.Cross(side, axis).normalized;
             // The beam front leaves the mouth at ignition (t = 14) and travels 350 units per
             // second, limited to the hit distance. Example: at t = 14.5 it is 175 units out.
-            float visible = Mathf.Min(length, Mathf.Max(0, clock - 14) * 350f);
+            float visible = Mathf.Min(length, Mathf.Max(0, clock - ShodaiCreature.WhiteHeatStart) * 350f);
             for (int i = 0; i < 3; i++)
             {
                 coreRenderers[i].enabled = strength > .005f && visible > .1f;
@@ -183,17 +183,17 @@ namespace BraneVio.ValdaLor
 
             // Before ignition, mouth steam rises from 8 to 95 per second with charge. After
             // ignition, a tail of up to 18 per second fades out between 47 and 54 s.
-            float preIgnition = clock < 14f ? Mathf.Lerp(8, 95, charge) : strength * 25f + (1 - Mathf.InverseLerp(47, 54, clock)) * 18;
+            float mouthSteamRate = clock < ShodaiCreature.WhiteHeatStart ? Mathf.Lerp(8, 95, charge) : strength * 25f + (1 - Mathf.InverseLerp(47, 54, clock)) * 18;
             // The accumulator keeps fractional emission between frames, so low rates still emit
             // over time.
-            emitMouth += dt * Mathf.Max(0, preIgnition); while (emitMouth >= 1) { emitMouth -= 1; Emit(mouth, origin + side * UnityEngine.Random.Range(-.3f, .3f), axis * UnityEngine.Random.Range(1.5f, 6) * Mathf.Lerp(1, 2, charge) + up * .6f, scale * Mathf.Lerp(.09f, .38f, charge), UnityEngine.Random.Range(1.2f, 2.8f), new Color(.8f, .81f, .8f, Mathf.Lerp(.16f, .68f, charge))); }
+            emitMouth += dt * Mathf.Max(0, mouthSteamRate); while (emitMouth >= 1) { emitMouth -= 1; Emit(mouth, origin + side * UnityEngine.Random.Range(-.3f, .3f), axis * UnityEngine.Random.Range(1.5f, 6) * Mathf.Lerp(1, 2, charge) + up * .6f, scale * Mathf.Lerp(.09f, .38f, charge), UnityEngine.Random.Range(1.2f, 2.8f), new Color(.8f, .81f, .8f, Mathf.Lerp(.16f, .68f, charge))); }
             if (strength > .005f && visible > 0)
             {
                 // peakSpan is the time the front takes to cover the visible length at 350 units
                 // per second. Body particles leave at 290–380 with 85–100% of that lifetime, so
                 // they die near the front. The 10000 cap over 350 gives about 28.57, so the upper
                 // clamp of 28.6 agrees with it.
-                float peakLifeHere = Mathf.Min(visible, 10000f), peakSpan = Mathf.Clamp(peakLifeHere / 350f, .08f, 28.6f);
+                float cappedLength = Mathf.Min(visible, ShodaiCreature.WhiteHeatRange), peakSpan = Mathf.Clamp(cappedLength / 350f, .08f, 28.6f);
                 // Emission rate falls as particle lifetime grows, which keeps the body near 1450
                 // live particles, under its 1800 budget. Example: a span of 2 s gives min(370,
                 // 1450 / 2.15) = 370 per second, about 740 live.

@@ -94,7 +94,7 @@ namespace BraneVio
         /// gloss 0.15 and no textures. Each texture's keyword must be enabled, or the Standard
         /// shader ignores that texture.
         /// </summary>
-        private static Material Material(string name,Texture2D alb,Texture2D normal,Texture2D surface)
+        private static Material Material(string name,Texture2D albedo,Texture2D normal,Texture2D surface)
         {
             var shader=Shader.Find("Standard");
             if(shader==null) throw new InvalidOperationException("Unity Standard shader is unavailable");
@@ -104,7 +104,7 @@ namespace BraneVio
             float gloss=.15f;
             switch(name)
             {
-                case "Skin": m.mainTexture=alb;
+                case "Skin": m.mainTexture=albedo;
                     // Tiles every map 12 times across the UVs. The bump and surface maps use the
                     // same scale so they line up with the albedo.
                     m.mainTextureScale=new Vector2(12,12);
@@ -149,7 +149,7 @@ namespace BraneVio
             root.transform.SetParent(parent,false);
             life=root.AddComponent<AssetLifetime>();
             life.Textures=new Texture2D[3];
-            var alb=life.Textures[0]=Texture("Charcoal_Albedo.png",false);
+            var albedo=life.Textures[0]=Texture("Charcoal_Albedo.png",false);
             var normal=life.Textures[1]=PackedNormal();
             var surface=life.Textures[2]=Texture("Scale_Surface.png",true);
             using(var raw=Resource("BraneVio.tabsmesh"))
@@ -167,12 +167,12 @@ namespace BraneVio
                     // Each bone stores its name, parent index, local rest matrix and bind pose. A
                     // parent must appear before its children. A negative index attaches the bone
                     // to the root.
-                    string nm=Str(r);int parentIndex=r.ReadInt32();Matrix4x4 returnTransform=Mat(r);bind[i]=Mat(r);
-                    var t=new GameObject(nm).transform;
+                    string name=Str(r);int parentIndex=r.ReadInt32();Matrix4x4 restMatrix=Mat(r);bind[i]=Mat(r);
+                    var t=new GameObject(name).transform;
                     t.SetParent(parentIndex<0?root.transform:transforms[parentIndex],false);
                     // Column 3 of the rest matrix is the translation. Scale is forced to 1.
-                    t.localPosition=returnTransform.GetColumn(3);
-                    t.localRotation=returnTransform.rotation;
+                    t.localPosition=restMatrix.GetColumn(3);
+                    t.localRotation=restMatrix.rotation;
                     t.localScale=Vector3.one;
                     transforms[i]=t;
                 }
@@ -180,7 +180,7 @@ namespace BraneVio
                 life.Materials=new Material[submeshes];
                 for(int sm=0;sm<submeshes;sm++)
                 {
-                    string nm=Str(r);int vertexCount=r.ReadInt32();
+                    string name=Str(r);int vertexCount=r.ReadInt32();
                     // Vertices are not shared. Vertex i is index i, so every three consecutive
                     // vertices form one triangle.
                     if(vertexCount<1 || vertexCount>2000000) throw new InvalidDataException("Invalid vertex count");
@@ -198,20 +198,20 @@ namespace BraneVio
                     }
                     // 32-bit indices are required because the count may reach 2,000,000, far above
                     // 65,535.
-                    var msh=new Mesh();msh.name=nm;msh.indexFormat=IndexFormat.UInt32;msh.vertices=vertices;msh.normals=normals;msh.uv=uv;
+                    var mesh=new Mesh();mesh.name=name;mesh.indexFormat=IndexFormat.UInt32;mesh.vertices=vertices;mesh.normals=normals;mesh.uv=uv;
                     // All submeshes share the same bind poses and bone array. Tangents are derived
                     // from the normals and UVs and are needed for the normal map.
-                    msh.triangles=tris;msh.boneWeights=weights;msh.bindposes=bind;msh.RecalculateTangents();msh.RecalculateBounds();
-                    var go=new GameObject(nm);go.transform.SetParent(root.transform,false);
+                    mesh.triangles=tris;mesh.boneWeights=weights;mesh.bindposes=bind;mesh.RecalculateTangents();mesh.RecalculateBounds();
+                    var go=new GameObject(name);go.transform.SetParent(root.transform,false);
                     var smr=go.AddComponent<SkinnedMeshRenderer>();
-                    smr.sharedMesh=msh;smr.bones=transforms;smr.rootBone=transforms[0];
+                    smr.sharedMesh=mesh;smr.bones=transforms;smr.rootBone=transforms[0];
                     // Relative to the root bone: x −3..3, y −1..7, z −7.5..4.5. Since bounds never
                     // update off-screen, this box must enclose every animated pose.
                     smr.localBounds=new Bounds(new Vector3(0,3,-1.5f),new Vector3(6,8,12));
                     smr.updateWhenOffscreen=false;
                     // The submesh name selects the material, so it must match a case in Material.
-                    var mat=Material(nm,alb,normal,surface);smr.sharedMaterial=mat;
-                    life.Meshes[sm]=msh;life.Materials[sm]=mat;
+                    var mat=Material(name,albedo,normal,surface);smr.sharedMaterial=mat;
+                    life.Meshes[sm]=mesh;life.Materials[sm]=mat;
                 }
                 // Every byte must be consumed, so any change in the format is caught here.
                 if(r.BaseStream.Position!=r.BaseStream.Length) throw new InvalidDataException("Trailing mesh data");
@@ -365,12 +365,12 @@ namespace BraneVio
             if(visual==null) throw new ArgumentNullException("visual");
             var anim=visual.GetComponent<Animation>();
             if(anim==null) anim=visual.AddComponent<Animation>();
-            AnimationClip oldClip=null;
+            AnimationClip walkClip=null;
             // The clip is built only once per Animation component. Later calls reuse it.
             if(anim.GetClip("Walk_Heavy_5sPerStep_InPlace")==null)
             {
-                oldClip=CreateHeavyWalkClip();
-                anim.AddClip(oldClip,"Walk_Heavy_5sPerStep_InPlace");
+                walkClip=CreateHeavyWalkClip();
+                anim.AddClip(walkClip,"Walk_Heavy_5sPerStep_InPlace");
             }
             // The renderer bounds are fixed, so the animation keeps running even when the model is
             // off-screen.
@@ -381,7 +381,7 @@ namespace BraneVio
             var motion=visual.GetComponent<HeavyWalkMotion>();
             if(motion==null) motion=visual.AddComponent<HeavyWalkMotion>();
             // Only a clip built here is handed over, so it is destroyed together with the visual.
-            if(oldClip!=null) motion.OwnClip(oldClip);
+            if(walkClip!=null) motion.OwnClip(walkClip);
             motion.MoveForward=moveForward;motion.Speed=WalkSpeedMetersPerSecond;
             return anim;
         }

@@ -30,13 +30,13 @@ namespace BraneVio.ValdaLor {
    creature=subject.GetComponent<ShodaiCreature>();creature.HoldMovement=true;
    var fwd=subject.transform.forward;var ground=creature.Body.position+fwd*70;ground.y=Ground(ground);
    var wobbler=Spawn(ShodaiPlugin.Wobbler,ground,Team.Blue,1);
-   var ally=Spawn(valky,creature.Body.position+fwd*80+Vector3.up*25,Team.Blue,1);
-   var enemy=Spawn(valky,creature.Body.position+fwd*90+Vector3.up*25,Team.Blue,1);
+   var nearFlyer=Spawn(valky,creature.Body.position+fwd*80+Vector3.up*25,Team.Blue,1);
+   var farFlyer=Spawn(valky,creature.Body.position+fwd*90+Vector3.up*25,Team.Blue,1);
    // A 500000 health pool keeps the staged units alive through every hit in both suites.
-   foreach(var unit in new[]{wobbler,ally,enemy}){float h=500000;unit.data.maxHealth=h;unit.data.health=h;}
+   foreach(var unit in new[]{wobbler,nearFlyer,farFlyer}){float h=500000;unit.data.maxHealth=h;unit.data.health=h;}
    yield return new WaitForSeconds(.3f);
-   wobbler.gameObject.AddComponent<TraitTargetLock>();ally.gameObject.AddComponent<AirTargetPin>();var pin=enemy.gameObject.AddComponent<AirTargetPin>();
-   ally.gameObject.SetActive(false);enemy.gameObject.SetActive(false);
+   wobbler.gameObject.AddComponent<TraitTargetLock>();nearFlyer.gameObject.AddComponent<AirTargetPin>();var pin=farFlyer.gameObject.AddComponent<AirTargetPin>();
+   nearFlyer.gameObject.SetActive(false);farFlyer.gameObject.SetActive(false);
    ServiceLocator.GetService<GameStateManager>().EnterBattleState();Time.timeScale=2;
    // The opening roar holds the walk before the speed test.
    yield return new WaitForSeconds(.5f);Check(creature.Roaring&&!creature.Walking,"opening roar still stops walking before speed test");
@@ -44,42 +44,42 @@ namespace BraneVio.ValdaLor {
    yield return new WaitForSeconds(11.9f);creature.HoldMovement=false;
    yield return new WaitForSeconds(4);
    // The window starts after the 4 s settle, so the walk is at steady speed when sampled.
-   float prediction=.288f*ShodaiPlugin.VisualScale;Vector3 p0=creature.Body.position;float t0=Time.time;yield return new WaitForSeconds(1);
+   float baseSpeed=.288f*ShodaiPlugin.VisualScale;Vector3 p0=creature.Body.position;float t0=Time.time;yield return new WaitForSeconds(1);
    // Vertical motion is dropped so step bob and terrain height do not count. Dividing by the
    // measured elapsed time absorbs frame overshoot of WaitForSeconds.
    float actual=Vector3.ProjectOnPlane(creature.Body.position-p0,Vector3.up).magnitude/(Time.time-t0);
-   Check(creature.CombatTarget==wobbler&&creature.ChaseSpeedMultiplier==1&&Mathf.Abs(actual-prediction)<.03f,$"ground chase actual speed={actual} base={prediction}");
-   ally.gameObject.SetActive(true);enemy.gameObject.SetActive(true);
+   Check(creature.CombatTarget==wobbler&&creature.ChaseSpeedMultiplier==1&&Mathf.Abs(actual-baseSpeed)<.03f,$"ground chase actual speed={actual} base={baseSpeed}");
+   nearFlyer.gameObject.SetActive(true);farFlyer.gameObject.SetActive(true);
    yield return new WaitForSeconds(3);
    p0=creature.Body.position;t0=Time.time;yield return new WaitForSeconds(1);
-   float flying=Vector3.ProjectOnPlane(creature.Body.position-p0,Vector3.up).magnitude/(Time.time-t0);
-   Check(creature.CombatTarget==ally&&creature.ChaseSpeedMultiplier==1.75f&&Mathf.Abs(flying/prediction-1.75f)<.03f,$"native air lock actual chase speed={flying} ratio={flying/prediction}");
+   float airChaseSpeed=Vector3.ProjectOnPlane(creature.Body.position-p0,Vector3.up).magnitude/(Time.time-t0);
+   Check(creature.CombatTarget==nearFlyer&&creature.ChaseSpeedMultiplier==ShodaiCreature.AirChaseSpeedMultiplier&&Mathf.Abs(airChaseSpeed/baseSpeed-ShodaiCreature.AirChaseSpeedMultiplier)<.03f,$"native air lock actual chase speed={airChaseSpeed} ratio={airChaseSpeed/baseSpeed}");
    Check(creature.RoarCount==1&&creature.AirClawCount==0&&creature.AirBiteCount==0,"far air chase adds no blocked roar or out-of-reach attacks");
    // Once the locked air target dies, the next living air target keeps one
    // 1.75 multiplier instead of stacking 1.75 × 1.75.
-   ally.data.health=0;yield return new WaitForFixedUpdate();yield return new WaitForFixedUpdate();
+   nearFlyer.data.health=0;yield return new WaitForFixedUpdate();yield return new WaitForFixedUpdate();
    // Stacking would allow 1.75 × 1.75 = 3.0625 times the base. The ceiling only admits 1.75 plus a
    // small tolerance.
-   Check(creature.CombatTarget==enemy&&creature.ChaseSpeedMultiplier==1.75f&&subject.data.currentVelocity.magnitude<=prediction*1.75f+.01f,"replacement living air target retains one 1.75 multiplier without stacking");
+   Check(creature.CombatTarget==farFlyer&&creature.ChaseSpeedMultiplier==ShodaiCreature.AirChaseSpeedMultiplier&&subject.data.currentVelocity.magnitude<=baseSpeed*ShodaiCreature.AirChaseSpeedMultiplier+.01f,"replacement living air target retains one 1.75 multiplier without stacking");
    // A genuinely farther native air target releases the priority; after the
    // lock ages out, Shodai reacquires the closer living air target without
    // compounding on its already boosted walk speed.
-   pin.Shift(creature.Body.position+fwd*110+Vector3.up*25-AirTargets.Position(enemy));
+   pin.Shift(creature.Body.position+fwd*110+Vector3.up*25-AirTargets.Position(farFlyer));
    yield return new WaitForSeconds(.6f);
-   Check(creature.CombatTarget==wobbler&&creature.ChaseSpeedMultiplier==1&&subject.data.currentVelocity.magnitude<=prediction+.01f,"air target leaving priority range restores ground speed");
+   Check(creature.CombatTarget==wobbler&&creature.ChaseSpeedMultiplier==1&&subject.data.currentVelocity.magnitude<=baseSpeed+.01f,"air target leaving priority range restores ground speed");
    // 80 m ahead and 25 m up is about 83.8 m, back inside priority range.
-   pin.Shift(creature.Body.position+fwd*80+Vector3.up*25-AirTargets.Position(enemy));
+   pin.Shift(creature.Body.position+fwd*80+Vector3.up*25-AirTargets.Position(farFlyer));
    yield return new WaitForSeconds(3);
-   Check(creature.CombatTarget==enemy&&Mathf.Abs(subject.data.currentVelocity.magnitude/prediction-1.75f)<.03f,"reacquiring air restores exactly 1.75 speed without repeated multiplication");
+   Check(creature.CombatTarget==farFlyer&&Mathf.Abs(subject.data.currentVelocity.magnitude/baseSpeed-ShodaiCreature.AirChaseSpeedMultiplier)<.03f,"reacquiring air restores exactly 1.75 speed without repeated multiplication");
    // Once the final live lock disappears, the exact multiplier must clear on the
    // next simulation step instead of leaking into post-battle motion or aging.
-   enemy.data.health=0;yield return new WaitForFixedUpdate();yield return new WaitForFixedUpdate();
-   Check(creature.CombatTarget==wobbler&&creature.ChaseSpeedMultiplier==1&&subject.data.currentVelocity.magnitude<=prediction+.01f,"last locked air target death restores original speed on next physics update");
+   farFlyer.data.health=0;yield return new WaitForFixedUpdate();yield return new WaitForFixedUpdate();
+   Check(creature.CombatTarget==wobbler&&creature.ChaseSpeedMultiplier==1&&subject.data.currentVelocity.magnitude<=baseSpeed+.01f,"last locked air target death restores original speed on next physics update");
    // Step timing is unchanged, and the chase keeps knockback immunity and
    // terrain support.
    p0=creature.Body.position;t0=Time.time;yield return new WaitForSeconds(1);
    float restored=Vector3.ProjectOnPlane(creature.Body.position-p0,Vector3.up).magnitude/(Time.time-t0);
-   Check(Mathf.Abs(restored/prediction-1)<.03f,$"actual post-death ground chase speed={restored} ratio={restored/prediction}");
+   Check(Mathf.Abs(restored/baseSpeed-1)<.03f,$"actual post-death ground chase speed={restored} ratio={restored/baseSpeed}");
    Check(creature.Visual.GetComponent<Animation>()["Walk_Heavy_5sPerStep_InPlace"].speed==1,"five-second step timing stays unchanged");
    Check(creature.Body.isKinematic&&creature.RecoveryCount==0,"accelerated chase keeps knockback immunity and terrain support");
    Record("AIR_SPEED_SUITE_PASS");Application.Quit(0);
@@ -101,40 +101,40 @@ namespace BraneVio.ValdaLor {
    var wobbler=Spawn(ShodaiPlugin.Wobbler,creature.Body.position+fwd*15,Team.Blue,1);
    var air=Spawn(valky,creature.Body.position+fwd*80+Vector3.up*15,Team.Blue,1);
    // This flyer is on the creature's own team, so selection and every attack must ignore it.
-   var distant=Spawn(valky,creature.Body.position+fwd*8+Vector3.up*12,Team.Red,1);
-   foreach(var u in new[]{wobbler,air,distant}){float h=500000;u.data.maxHealth=h;u.data.health=h;}
+   var friendlyFlyer=Spawn(valky,creature.Body.position+fwd*8+Vector3.up*12,Team.Red,1);
+   foreach(var u in new[]{wobbler,air,friendlyFlyer}){float h=500000;u.data.maxHealth=h;u.data.health=h;}
    yield return new WaitForSeconds(.3f);
-   wobbler.gameObject.AddComponent<TraitTargetLock>();distant.gameObject.AddComponent<TraitTargetLock>();
+   wobbler.gameObject.AddComponent<TraitTargetLock>();friendlyFlyer.gameObject.AddComponent<TraitTargetLock>();
    var airPin=air.gameObject.AddComponent<AirTargetPin>();
    yield return null;
    Check(AirTargets.IsFlying(air)&&!AirTargets.IsFlying(wobbler),"native Valkyrie classified as air and Wobbler as ground");
    // The horizontal offset makes the straight-line distance exactly 99.5 m at 15 m height:
    // √(9900.25 − 225) ≈ 98.36 m ahead. For 100.5 m it is ≈ 99.37 m.
    airPin.Shift(creature.Body.position+subject.transform.forward*Mathf.Sqrt(99.5f*99.5f-15*15)+Vector3.up*15-AirTargets.Position(air));
-   Check(SelectAirProbe(new[]{wobbler,air,distant})==air,"99.5m air target takes priority over closer ground and friendly air");
+   Check(SelectAirProbe(new[]{wobbler,air,friendlyFlyer})==air,"99.5m air target takes priority over closer ground and friendly air");
    airPin.Shift(creature.Body.position+subject.transform.forward*Mathf.Sqrt(100.5f*100.5f-15*15)+Vector3.up*15-AirTargets.Position(air));
-   Check(SelectAirProbe(new[]{wobbler,air,distant})==wobbler,"100.5m air target yields priority to ground");
-   Check(SelectAirProbe(new[]{air,distant})==air,"distant air remains a fallback when no ground enemies exist");
+   Check(SelectAirProbe(new[]{wobbler,air,friendlyFlyer})==wobbler,"100.5m air target yields priority to ground");
+   Check(SelectAirProbe(new[]{air,friendlyFlyer})==air,"distant air remains a fallback when no ground enemies exist");
    // A flyer held just above the feet counts as a ground target.
    var foot=creature.Parts.First(p=>p.Name=="Foot.L").Box;var centre=foot.bounds.center;centre.y=Ground(centre)+1.2f;
    // SyncTransforms makes the moved collider visible to physics queries in the same frame.
    airPin.Shift(centre-AirTargets.Position(air));Physics.SyncTransforms();
    // The private FindBlocker is run through reflection with the flyer 1.2 m above the foot. The
    // classification check follows.
-   object[] low={null,null};_=(Unit)typeof(ShodaiCreature).GetMethod("FindBlocker",BindingFlags.Instance|BindingFlags.NonPublic).Invoke(creature,low);
+   typeof(ShodaiCreature).GetMethod("FindBlocker",BindingFlags.Instance|BindingFlags.NonPublic).Invoke(creature,new object[2]);
    Check(!AirTargets.IsFlying(air),"winged enemy below 10m uses ground classification near feet");
    // Place the enemy flyer above the head, with the friendly flyer beside it.
    var above=creature.Visual.transform.TransformPoint(new Vector3(0,5,1.2f));
    // The friendly flyer sits 0.25 m beside the enemy, so claw overlap must still leave its health
    // untouched.
-   airPin.Shift(above-AirTargets.Position(air));distant.GetComponent<TraitTargetLock>().Shift(above+subject.transform.right*.25f-AirTargets.Position(distant));
+   airPin.Shift(above-AirTargets.Position(air));friendlyFlyer.GetComponent<TraitTargetLock>().Shift(above+subject.transform.right*.25f-AirTargets.Position(friendlyFlyer));
    ServiceLocator.GetService<GameStateManager>().EnterBattleState();Time.timeScale=2;
    yield return new WaitForSeconds(.5f);
    Check(creature.Roaring&&creature.RoarCount==1&&!creature.FightingAir,"battle opening roar remains before air combat");
    yield return new WaitForSeconds(11.9f);
    Check(!creature.Roaring,"opening roar completes before air attack");
    // Restore full health before the staged air attacks.
-   foreach(var u in new[]{wobbler,air,distant}){u.data.maxHealth=500000;u.data.health=500000;}
+   foreach(var u in new[]{wobbler,air,friendlyFlyer}){u.data.maxHealth=500000;u.data.health=500000;}
    creature.HoldMovement=false;
    var spine=creature.Visual.GetComponentsInChildren<Transform>().First(t=>t.name=="Spine");
    var chest=creature.Visual.GetComponentsInChildren<Transform>().First(t=>t.name=="Chest");
@@ -152,7 +152,7 @@ namespace BraneVio.ValdaLor {
    Check(creature.AirClawCount==1&&creature.AirClawHitEvents==2&&creature.LastAirClawDamage==12000,$"two claw strokes deal 6000 each once total={creature.LastAirClawDamage} hits={creature.AirClawHitEvents}");
    Check(maxSpine<15&&maxChest<25&&maxPelvisShift<1e-05f,$"forceful upright claws with torso drive and no deep crouch spine={maxSpine} chest={maxChest} pelvisShift={maxPelvisShift}");
    // 500000 − 12000 = 488000.
-   Check(air.data.health==488000&&distant.data.health==500000,"claws damage enemy air only without duplicate collider hits");
+   Check(air.data.health==488000&&friendlyFlyer.data.health==500000,"claws damage enemy air only without duplicate collider hits");
    Check(creature.AirBiteCount==1&&creature.RoarCount==1,"air claw alternates into bite without a blocked roar");
    until=Time.time+5;bool pinReleased=false;
    while(creature.AirGrabCount==0&&Time.time<until){
@@ -180,7 +180,7 @@ namespace BraneVio.ValdaLor {
    creature.HoldMovement=true;
    while(creature.FightingAir)yield return new WaitForFixedUpdate();
    Check(creature.RoarCount==1,"air engagement never consumes or triggers the first ground obstruction roar");
-   air.gameObject.SetActive(false);distant.gameObject.SetActive(false);
+   air.gameObject.SetActive(false);friendlyFlyer.gameObject.SetActive(false);
    var feetTarget=creature.Parts.First(p=>p.Name=="Foot.L").Box.bounds.center;feetTarget.y=Ground(feetTarget);
    // The Wobbler is placed 0.95 m above ground at the left foot to act as a ground obstruction.
    wobbler.GetComponent<TraitTargetLock>().Shift(feetTarget-AirTargets.Position(wobbler)+Vector3.up*.95f);

@@ -14,15 +14,15 @@ namespace BraneVio.ValdaLor
     {
         private IEnumerator ArmFixDemo()
         {
-            GameObject subject = ShodaiGojiAssets.CreateVisual(null);
-            subject.transform.position = Vector3.zero;
-            Animation anim = subject.GetComponent<Animation>();
+            GameObject visual = ShodaiGojiAssets.CreateVisual(null);
+            visual.transform.position = Vector3.zero;
+            Animation anim = visual.GetComponent<Animation>();
             if (anim != null)
             {
                 anim.Stop();
                 anim.enabled = false;
             }
-            SkinnedMeshRenderer body = subject.GetComponentsInChildren<SkinnedMeshRenderer>().First(r => r.sharedMesh.name.Contains("Skin"));
+            SkinnedMeshRenderer body = visual.GetComponentsInChildren<SkinnedMeshRenderer>().First(r => r.sharedMesh.name.Contains("Skin"));
             Mesh baseMesh = body.sharedMesh;
             Vector3[] vertices = baseMesh.vertices;
             BoneWeight[] weights = baseMesh.boneWeights;
@@ -52,7 +52,7 @@ namespace BraneVio.ValdaLor
             Dictionary<Transform, Pose> rest = bones.Values.ToDictionary(b => b, b => new Pose(b.localPosition, b.localRotation));
             // ToDictionary throws on duplicate bone names, so this also requires unique names.
             Check(bones.Count == 29, "existing 29-bone hierarchy preserved");
-            MethodInfo pose = typeof(ShodaiCreature).GetMethod("ApplyAirClawPose", BindingFlags.Static | BindingFlags.NonPublic);
+            MethodInfo applyAirClawPose = typeof(ShodaiCreature).GetMethod("ApplyAirClawPose", BindingFlags.Static | BindingFlags.NonPublic);
             Camera camera = new GameObject("Arm fix demonstration camera").AddComponent<Camera>();
             // The camera is disabled so it renders only through the explicit Render call.
             camera.enabled = false;
@@ -81,7 +81,7 @@ namespace BraneVio.ValdaLor
             Time.captureFramerate = 24;
             const int frames = 121; // 5.04 seconds at 24 fps.
             Vector3[] feet = { bones["Foot.L"].position, bones["Foot.R"].position };
-            float drift = 0f, torso = 0f, moved = 0f;
+            float drift = 0f, torsoAngle = 0f, handTravel = 0f;
             Vector3 priorHand = bones["Hand.L"].position;
             Quaternion priorChest = bones["Chest"].rotation;
             for (int frame = 0; frame < frames; frame++)
@@ -95,16 +95,16 @@ namespace BraneVio.ValdaLor
                 }
                 // The time argument is frame/24 clamped at 4.8 s, so the last five of the 121
                 // frames (4.83 s to 5.0 s) all repeat the final pose.
-                pose.Invoke(null, new object[] { subject.transform, bones, rest, new Vector3(0, 4.65f, 1.65f), Mathf.Min(4.8f, frame / 24.0f) });
+                applyAirClawPose.Invoke(null, new object[] { visual.transform, bones, rest, new Vector3(0, 4.65f, 1.65f), Mathf.Min(4.8f, frame / 24.0f) });
                 // Foot drift is the worst world-space distance from the positions recorded before
                 // the first frame.
                 drift = Mathf.Max(drift, Vector3.Distance(feet[0], bones["Foot.L"].position), Vector3.Distance(feet[1], bones["Foot.R"].position));
                 // The chest angle is measured against the rotation captured before the loop, not
                 // the previous frame.
-                torso = Mathf.Max(torso, Quaternion.Angle(priorChest, bones["Chest"].rotation));
+                torsoAngle = Mathf.Max(torsoAngle, Quaternion.Angle(priorChest, bones["Chest"].rotation));
                 // Frame 0 is skipped so the jump from the unposed hand to the first pose is not
                 // counted as travel.
-                if (frame > 0) moved += Vector3.Distance(priorHand, bones["Hand.L"].position);
+                if (frame > 0) handTravel += Vector3.Distance(priorHand, bones["Hand.L"].position);
                 priorHand = bones["Hand.L"].position;
                 // Rendering waits for the end of the frame so the captured image shows the pose
                 // applied above.
@@ -120,12 +120,12 @@ namespace BraneVio.ValdaLor
                 File.WriteAllBytes(Path.Combine(output, frame.ToString("D5") + ".jpg"), readable.EncodeToJPG(90));
                 RenderTexture.active = previous;
             }
-            Check(drift < 0.005f && torso > 12f && moved > 1.5f, "heavy slap plants feet and transfers torso force; drift=" + drift + " torsoAngle=" + torso + " handTravel=" + moved);
+            Check(drift < 0.005f && torsoAngle > 12f && handTravel > 1.5f, "heavy slap plants feet and transfers torso force; drift=" + drift + " torsoAngle=" + torsoAngle + " handTravel=" + handTravel);
             Time.captureFramerate = 0;
             target.Release();
             UnityEngine.Object.Destroy(target);
             UnityEngine.Object.Destroy(readable);
-            UnityEngine.Object.Destroy(subject.gameObject);
+            UnityEngine.Object.Destroy(visual);
             Record("ARM_EYE_NATIVE_PREVIEW_PASS frames=" + frames + " fps=24");
             Application.Quit(0);
         }
@@ -154,7 +154,7 @@ namespace BraneVio.ValdaLor
             target.data.health = target.data.maxHealth = 500000f;
             yield return new WaitForSeconds(0.4f);
             target.FreezeBody();
-            TraitTargetLock hold = target.gameObject.AddComponent<TraitTargetLock>();
+            TraitTargetLock targetLock = target.gameObject.AddComponent<TraitTargetLock>();
             yield return null;
             // Health is set again after the freeze and one frame, so every case starts from
             // 500000.
@@ -179,7 +179,7 @@ namespace BraneVio.ValdaLor
             bool escaped = false, capture = false;
             float mouthGap = float.MaxValue;
             Transform head = creature.Visual.GetComponentsInChildren<Transform>().First(t => t.name == "Head");
-            Vector3 local = (Vector3)typeof(ShodaiCreature).GetField("biteMouthLocal", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(creature);
+            Vector3 mouthLocal = (Vector3)typeof(ShodaiCreature).GetField("biteMouthLocal", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(creature);
             Collider[] targetBodies = target.GetComponentsInChildren<Collider>();
             while (Time.time - start < 5.15f)
             {
@@ -187,14 +187,14 @@ namespace BraneVio.ValdaLor
                 last = Time.time;
                 // The shift is scaled by dt, so over 1.5 s the target drifts about 1.9 units
                 // sideways and 0.68 forward.
-                if (moving && age > 0.9f && age < 2.4f) hold.Shift((subject.transform.right * 1.25f + subject.transform.forward * 0.45f) * dt);
+                if (moving && age > 0.9f && age < 2.4f) targetLock.Shift((subject.transform.right * 1.25f + subject.transform.forward * 0.45f) * dt);
                 // The escape is a single 24-unit jump, made once.
-                if (escapes && !escaped && age > 1.0f) { hold.Shift(subject.transform.right * 24f); escaped = true; }
+                if (escapes && !escaped && age > 1.0f) { targetLock.Shift(subject.transform.right * 24f); escaped = true; }
                 // The mouth gap is sampled only in this window, over enabled non-trigger
                 // colliders; it stays float.MaxValue if none qualify.
                 if (age >= 2.4f && age <= 3.03f)
                 {
-                    Vector3 mouth = head.TransformPoint(local);
+                    Vector3 mouth = head.TransformPoint(mouthLocal);
                     foreach (Collider body in targetBodies)
                         if (body.enabled && !body.isTrigger) mouthGap = Mathf.Min(mouthGap, Vector3.Distance(mouth, body.ClosestPoint(mouth)));
                 }

@@ -20,19 +20,19 @@ namespace BraneVio.ValdaLor
             var aim = head.bounds.center+Vector3.up*(head.bounds.size.y+2f);
             // The hit point has to lie above ground plus TargetHeight/1.4.
             Check(head.Raycast(new Ray(aim,Vector3.down),out var rayHit,head.bounds.size.y*2f+4f)&&rayHit.point.y>creature.GroundLevel+ShodaiPlugin.TargetHeight/1.4f,"projectile hits expanded head above the old model height");
-            var probe=new GameObject("ExpandedHeadProjectileProbe");probe.transform.rotation=Quaternion.LookRotation(Vector3.down,Vector3.forward);var hit=probe.AddComponent<ProjectileHit>();
+            var probeObject=new GameObject("ExpandedHeadProjectileProbe");probeObject.transform.rotation=Quaternion.LookRotation(Vector3.down,Vector3.forward);var projectile=probeObject.AddComponent<ProjectileHit>();
             // A component added at runtime keeps null array fields, so each is given an empty
             // array before Hit runs.
             foreach(var field in typeof(ProjectileHit).GetFields(BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Instance))
-                if(field.FieldType.IsArray&&field.GetValue(hit)==null)field.SetValue(hit,Array.CreateInstance(field.FieldType.GetElementType(),0));
+                if(field.FieldType.IsArray&&field.GetValue(projectile)==null)field.SetValue(projectile,Array.CreateInstance(field.FieldType.GetElementType(),0));
             // This damage must equal the 432 that the health check below expects.
-            SetProbeField(hit,"damage",432f);SetProbeField(hit,"allowedHits",1);
+            SetProbeField(projectile,"damage",432f);SetProbeField(projectile,"allowedHits",1);
             // Waiting one frame before sampling health means the drop measured comes only from
             // Hit.
             yield return null;var before=subject.data.health;
-            hit.Hit(rayHit,1f);
+            projectile.Hit(rayHit,1f);
             Check(before-subject.data.health==432f,"native projectile damages newly enlarged head volume actual="+(before-subject.data.health));
-            if(probe)Destroy(probe);
+            if(probeObject)Destroy(probeObject);
         }
         private IEnumerator TestBlockRoar(bool requireTailContact)
         {

@@ -44,7 +44,7 @@ public sealed partial class ShodaiTest : MonoBehaviour
         yield return new WaitForSeconds(12.4f);
         Time.timeScale = 1f;
         SetProbeField(creature, "whiteTarget", target);
-        WhiteCall("BeginWhiteHeat", new object[0]);
+        CallCreature("BeginWhiteHeat", new object[0]);
         ShodaiDorsalCharge charge = subject.GetComponent<ShodaiDorsalCharge>();
         // A second charge on an idle unit checks that the mesh is shared while each unit keeps its
         // own texture, and that one caster does not light the other.
@@ -133,13 +133,13 @@ public sealed partial class ShodaiTest : MonoBehaviour
         Check(!creature.WhiteHeating && !charge.Active && charge.PeakLevel == 0f && !charge.Overlay.gameObject.activeSelf, "normal completion smoothly returns to original material and turns overlay off");
         Check(dorsal.sharedMaterial == dorsalMaterial && dorsal.sharedMesh == dorsalMesh && dorsalMaterial.color == dorsalColor, "original suit material is restored exactly after natural fade");
         SetProbeField(creature, "whiteTarget", target);
-        WhiteCall("BeginWhiteHeat", new object[0]);
+        CallCreature("BeginWhiteHeat", new object[0]);
         // 14 s is the ignition point where all fins peak, so the cancel below starts from full
         // glow.
-        SetProbeField(creature, "<WhiteHeatTime>k__BackingField", 14f);
+        SetProbeField(creature, "<WhiteHeatTime>k__BackingField", ShodaiCreature.WhiteHeatStart);
         yield return new WaitForFixedUpdate();
         float interruptedPeak = charge.PeakLevel;
-        WhiteCall("CancelWhiteHeat", new object[0]);
+        CallCreature("CancelWhiteHeat", new object[0]);
         yield return null;
         // One frame after cancel, the glow must still hold at least 95% of its peak rather than
         // dropping to zero.

@@ -23,50 +23,50 @@ namespace BraneVio.ValdaLor
             // creature is null and the next line throws.
             for (int i = 0; i < 1000 && subject.GetComponent<ShodaiCreature>() == null; i++) yield return null;
             creature = subject.GetComponent<ShodaiCreature>(); creature.HoldMovement = true;
-            CheckScaleForty(); CheckCoverage(); creature.ResetGait();
-            Check(subject.data.health == 2500000 && Mathf.Abs(creature.TotalMass / ShodaiPlugin.IceMass - 10) < 0.001f, "HP and ten-Ice-Giant mass preserved");
+            CheckScaleEighty(); CheckCoverage(); creature.ResetGait();
+            Check(subject.data.health == ShodaiPlugin.Health && Mathf.Abs(creature.TotalMass / ShodaiPlugin.IceMass - 10) < 0.001f, "HP and ten-Ice-Giant mass preserved");
             Vector3 far = creature.Body.position + subject.transform.forward * 80; far.y = Ground(far);
-            Unit victim = Spawn(ShodaiPlugin.Wobbler, far, Team.Blue, 1f), wingedVictim = Spawn(ShodaiPlugin.Wobbler, far + Vector3.forward * 8f, Team.Blue, 1f);
+            Unit victim = Spawn(ShodaiPlugin.Wobbler, far, Team.Blue, 1f), raisedVictim = Spawn(ShodaiPlugin.Wobbler, far + Vector3.forward * 8f, Team.Blue, 1f);
             var blueprints = (List<UnitBlueprint>)LandfallUnitDatabase.GetDatabase().GetType().GetField("Units", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(LandfallUnitDatabase.GetDatabase());
-            Unit airVictim = Spawn(blueprints.First(b => b.Name == "UNIT_VIKING_VALKYRIE"), far + Vector3.back * 8f, Team.Blue, 1f);
-            foreach (Unit u in new[] { victim, wingedVictim, airVictim }) u.data.health = u.data.maxHealth = 50000;
+            Unit valkyrieVictim = Spawn(blueprints.First(b => b.Name == "UNIT_VIKING_VALKYRIE"), far + Vector3.back * 8f, Team.Blue, 1f);
+            foreach (Unit u in new[] { victim, raisedVictim, valkyrieVictim }) u.data.health = u.data.maxHealth = 50000;
             yield return new WaitForSeconds(.3f);
             TraitTargetLock groundLock = victim.gameObject.AddComponent<TraitTargetLock>();
-            TraitTargetLock winged = wingedVictim.gameObject.AddComponent<TraitTargetLock>();
-            TraitTargetLock antenna = airVictim.gameObject.AddComponent<TraitTargetLock>();
-            float heightFloor = Ground(far);
+            TraitTargetLock raisedLock = raisedVictim.gameObject.AddComponent<TraitTargetLock>();
+            TraitTargetLock valkyrieLock = valkyrieVictim.gameObject.AddComponent<TraitTargetLock>();
+            float groundHeight = Ground(far);
             // The shift is the target height minus the current height, so each call places the
             // unit at an absolute height above local ground rather than nudging it.
-            winged.Shift(Vector3.up * (heightFloor + 9.99f - AirTargets.Position(wingedVictim).y));
+            raisedLock.Shift(Vector3.up * (groundHeight + 9.99f - AirTargets.Position(raisedVictim).y));
             // Moved transforms must reach the physics scene before IsFlying is read. Otherwise
             // queries would still see the old positions until the next simulation step.
             Physics.SyncTransforms();
-            Check(!AirTargets.IsFlying(wingedVictim), "ordinary Wobbler below 10m remains ground");
-            winged.Shift(Vector3.up * (heightFloor + 10f - AirTargets.Position(wingedVictim).y));
+            Check(!AirTargets.IsFlying(raisedVictim), "ordinary Wobbler below 10m remains ground");
+            raisedLock.Shift(Vector3.up * (groundHeight + 10f - AirTargets.Position(raisedVictim).y));
             Physics.SyncTransforms();
-            Check(AirTargets.IsFlying(wingedVictim), "ordinary Wobbler exactly 10m qualifies as air");
+            Check(AirTargets.IsFlying(raisedVictim), "ordinary Wobbler exactly 10m qualifies as air");
             // This leaves the unit at 10.01 m, just above the threshold, so the battle-phase
             // checks see it as airborne.
-            winged.Shift(Vector3.up * .01f);
-            groundLock.Shift(Vector3.up * (heightFloor + 2f - AirTargets.Position(victim).y));
-            antenna.Shift(Vector3.up * (heightFloor + 9.9f - AirTargets.Position(airVictim).y));
+            raisedLock.Shift(Vector3.up * .01f);
+            groundLock.Shift(Vector3.up * (groundHeight + 2f - AirTargets.Position(victim).y));
+            valkyrieLock.Shift(Vector3.up * (groundHeight + 9.9f - AirTargets.Position(valkyrieVictim).y));
             Physics.SyncTransforms();
-            Check(!AirTargets.IsFlying(airVictim), "winged native unit below 10m is ground under height rule");
-            var raised = new GameObject("HeightTestPlatform");
-            raised.transform.position = far + Vector3.forward * 30f + Vector3.up * 20f;
-            BoxCollider raisedFloor = raised.AddComponent<BoxCollider>(); raisedFloor.size = new Vector3(10,1,10);
+            Check(!AirTargets.IsFlying(valkyrieVictim), "winged native unit below 10m is ground under height rule");
+            var platform = new GameObject("HeightTestPlatform");
+            platform.transform.position = far + Vector3.forward * 30f + Vector3.up * 20f;
+            BoxCollider raisedFloor = platform.AddComponent<BoxCollider>(); raisedFloor.size = new Vector3(10,1,10);
             // The box is centred on the platform position and is 1 m tall, so its top is 0.5 m up.
             // 10.4 m above the centre is therefore 9.9 m above the surface, which is still ground.
             // The later +0.2 m makes it 10.1 m, which counts as air.
-            winged.Shift(raised.transform.position + Vector3.up * 10.4f - AirTargets.Position(wingedVictim));
+            raisedLock.Shift(platform.transform.position + Vector3.up * 10.4f - AirTargets.Position(raisedVictim));
             Physics.SyncTransforms();
-            Check(!AirTargets.IsFlying(wingedVictim), "height measured from local raised platform not world zero");
-            winged.Shift(Vector3.up * .2f); Physics.SyncTransforms();
-            Check(AirTargets.IsFlying(wingedVictim), "10.1m above raised platform qualifies");
+            Check(!AirTargets.IsFlying(raisedVictim), "height measured from local raised platform not world zero");
+            raisedLock.Shift(Vector3.up * .2f); Physics.SyncTransforms();
+            Check(AirTargets.IsFlying(raisedVictim), "10.1m above raised platform qualifies");
             // Before the platform is removed, the unit goes back to 10.01 m above the original
             // floor, so it stays airborne for the damage checks.
-            winged.Shift(far + Vector3.forward * 8f + Vector3.up * 10.01f - AirTargets.Position(wingedVictim));
-            DestroyImmediate(raised); Physics.SyncTransforms();
+            raisedLock.Shift(far + Vector3.forward * 8f + Vector3.up * 10.01f - AirTargets.Position(raisedVictim));
+            DestroyImmediate(platform); Physics.SyncTransforms();
             // WaitForSeconds counts scaled time, so at 2x the later waits add up to 0.5 + 11.9 =
             // 12.4 game seconds of battle.
             ServiceLocator.GetService<GameStateManager>().EnterBattleState(); Time.timeScale = 2f;
@@ -75,12 +75,12 @@ namespace BraneVio.ValdaLor
             yield return new WaitForSeconds(11.9f);
             // Expected health is 50000 - 40 * 12 = 49520 for ground targets and 50000 - 80 * 12 =
             // 49040 for the air target. Exact equality needs whole-number damage per tick.
-            Check(victim.data.health == 49520 && airVictim.data.health == 49520, "ground and low winged targets take 40 per second for twelve ticks");
-            Check(wingedVictim.data.health == 49040, "height-qualified non-flying unit takes 80 per second for twelve ticks");
-            Check(creature.CombatTarget == wingedVictim && creature.ChaseSpeedMultiplier == 1.75f, "height-qualified unit gains air priority and 1.75 chase multiplier");
+            Check(victim.data.health == 49520 && valkyrieVictim.data.health == 49520, "ground and low winged targets take 40 per second for twelve ticks");
+            Check(raisedVictim.data.health == 49040, "height-qualified non-flying unit takes 80 per second for twelve ticks");
+            Check(creature.CombatTarget == raisedVictim && creature.ChaseSpeedMultiplier == ShodaiCreature.AirChaseSpeedMultiplier, "height-qualified unit gains air priority and 1.75 chase multiplier");
             // From 10.01 m, dropping 2 m leaves it at 8.01 m, under the 10 m threshold.
-            winged.Shift(Vector3.down * 2f); yield return new WaitForFixedUpdate();
-            Check(!AirTargets.IsFlying(wingedVictim) && creature.ChaseSpeedMultiplier == 1, "descending below 10m restores ground classification and speed");
+            raisedLock.Shift(Vector3.down * 2f); yield return new WaitForFixedUpdate();
+            Check(!AirTargets.IsFlying(raisedVictim) && creature.ChaseSpeedMultiplier == 1, "descending below 10m restores ground classification and speed");
             yield return TestNativeHits();
             yield return TestExpandedHeadHit();
             Vector3 oldPosition = creature.Body.position;
@@ -110,7 +110,7 @@ namespace BraneVio.ValdaLor
             victim.data.health = victim.data.maxHealth = 1e7f;
             victim.gameObject.AddComponent<TraitTargetLock>();
             Check(creature != null && !creature.RagdollActive && creature.DeathBodies.Count == 0, "no ragdoll bodies or joints allocated while alive");
-            Check(subject.data.health == 2500000 && creature.Parts.Count == 28, "living health and full-body hit volumes unchanged");
+            Check(subject.data.health == ShodaiPlugin.Health && creature.Parts.Count == 28, "living health and full-body hit volumes unchanged");
             Vector3 launchAnchor = creature.Body.position;
             // A kinematic body ignores AddForce, so even this huge impulse should leave the
             // position within 0.01 m.
@@ -134,7 +134,7 @@ namespace BraneVio.ValdaLor
             // With a fixed capture rate, every rendered frame advances game time by the same step
             // however long rendering takes. 504 frames at 24 fps is 21 seconds.
             camera.transform.position=position; camera.transform.LookAt(focus); Time.captureFramerate=24;
-            float maxGap=0, maxSpeed=0, minimumFloor=float.MaxValue, maxTerrainRead=0, finalTerrainRead=0, maxNeckExcursion=0;
+            float maxGap=0, maxSpeed=0, minimumFloor=float.MaxValue, maxTerrainPenetration=0, finalTerrainPenetration=0, maxNeckExcursion=0;
             for(int frameIndex=0;frameIndex<504;frameIndex++)
             {
                 // One second into the capture (frame 24 at 24 fps), immunity is cleared so the hit
@@ -158,8 +158,8 @@ namespace BraneVio.ValdaLor
                 if(creature.RagdollActive)
                 {
                     // Reset every frame, so after the loop this holds only the last frame's
-                    // penetration. maxTerrainRead keeps the worst value over the whole run.
-                    finalTerrainRead=0;
+                    // penetration. maxTerrainPenetration keeps the worst value over the whole run.
+                    finalTerrainPenetration=0;
                     foreach(ConfigurableJoint joint in creature.DeathJoints) maxGap=Mathf.Max(maxGap, Vector3.Distance(joint.transform.TransformPoint(joint.anchor), joint.connectedBody.transform.TransformPoint(joint.connectedAnchor)));
                     // The floor is measured from each collider's bounding-box bottom relative to
                     // the spawn ground height, so it is only a rough lower bound.
@@ -177,7 +177,7 @@ namespace BraneVio.ValdaLor
                             if(other.GetComponentInParent<Unit>()!=null || other.GetComponentInParent<Damagable>()!=null || other.gameObject.layer==23 || other.gameObject.layer==24 || other.attachedRigidbody!=null) continue;
                             Vector3 direction;float distance;
                             if(Physics.ComputePenetration(solid,solid.transform.position,solid.transform.rotation,other,other.transform.position,other.transform.rotation,out direction,out distance))
-                            { maxTerrainRead=Mathf.Max(maxTerrainRead,distance); finalTerrainRead=Mathf.Max(finalTerrainRead,distance); }
+                            { maxTerrainPenetration=Mathf.Max(maxTerrainPenetration,distance); finalTerrainPenetration=Mathf.Max(finalTerrainPenetration,distance); }
                         }
                     }
                     maxNeckExcursion=Mathf.Max(maxNeckExcursion,Quaternion.Angle(originalNeck, Quaternion.Inverse(bones["Pelvis"].rotation)*bones["Head"].rotation));
@@ -198,8 +198,8 @@ namespace BraneVio.ValdaLor
             Check(originalHead-bones["Head"].position.y > 20f, "head falls by over twenty meters through physical collapse");
             Check(originalPelvis-bones["Pelvis"].position.y > 5f && maxNeckExcursion > 15f, "torso and neck articulate independently instead of falling as a statue");
             Check(maxGap < .6f && maxSpeed < 45f, "joints stay connected without explosive solver velocities gap="+maxGap+" maxSpeed="+maxSpeed);
-            Check(maxTerrainRead < .75f, "actual terrain contact penetration stays below tolerance depth="+maxTerrainRead+" AABB lower bound="+minimumFloor);
-            Check(finalTerrainRead < .12f, "settled corpse terrain penetration="+finalTerrainRead);
+            Check(maxTerrainPenetration < .75f, "actual terrain contact penetration stays below tolerance depth="+maxTerrainPenetration+" AABB lower bound="+minimumFloor);
+            Check(finalTerrainPenetration < .12f, "settled corpse terrain penetration="+finalTerrainPenetration);
             Check(creature.RecoveryCount==0 && creature.Footfalls==footfalls && creature.DamageEvents==damageEvents, "corpse does not ground-snap walk or stomp");
             Check(!creature.Roaring && !creature.WhiteHeating && !creature.FightingAir, "death interrupts every attack controller");
             Rigidbody chest=creature.DeathBodies.First(r=>r.name=="Ragdoll_Chest"); Vector3 chestBeforeImpulse=chest.position;
@@ -218,13 +218,13 @@ namespace BraneVio.ValdaLor
             for(int i=0;i<1000 && subject.GetComponent<ShodaiCreature>()==null;i++) yield return null;
             creature=subject.GetComponent<ShodaiCreature>(); yield return null;
             Check(creature != null, "secondary Godzilla initialization completed");
-            WhiteCall("BeginWhiteHeat");
+            CallCreature("BeginWhiteHeat");
             yield return new WaitForSeconds(.2f);
             subject.data.immunityForSeconds=0; subject.data.healthHandler.TakeDamage(100000000,Vector3.zero);
             yield return new WaitForSeconds(.3f);
             Check(creature.RagdollActive && !creature.WhiteHeating && !creature.Roaring && !RoarSilence.IsSilenced(victim), "death during ultimate cancels shielded attack and roar silence");
             Time.captureFramerate=0;
-            Record("RAGDOLL_SUITE_PASS frames=504 fps=24 maxJointGap="+maxGap+" minimumFloor="+minimumFloor+" finalTerrainPenetration="+finalTerrainRead+" maxRelativeNeckAngle="+maxNeckExcursion);
+            Record("RAGDOLL_SUITE_PASS frames=504 fps=24 maxJointGap="+maxGap+" minimumFloor="+minimumFloor+" finalTerrainPenetration="+finalTerrainPenetration+" maxRelativeNeckAngle="+maxNeckExcursion);
             Application.Quit(0);
         }
     }

@@ -23,7 +23,7 @@ namespace BraneVio.ValdaLor
             throw new MissingFieldException(target.GetType().Name, field);
         }
         /// <summary>Calls a ShodaiCreature method of any access on the creature under test; omitted optional arguments take their defaults.</summary>
-        private object WhiteCall(string method, params object[] args)
+        private object CallCreature(string method, params object[] args)
         {
             MethodInfo info = typeof(ShodaiCreature).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                 .First(m => m.Name == method && m.GetParameters().Length >= args.Length && m.GetParameters().Skip(args.Length).All(p => p.IsOptional));
@@ -84,10 +84,10 @@ namespace BraneVio.ValdaLor
         private int status(Unit unit) => (int)unit.ContainerState;
         private int CurrentStatus() => status(subject);
         /// <summary>Uses the creature's own reach probe: near means claws or mouth can land.</summary>
-        private bool NearOfficer(Unit unit)
+        private bool InAirReach(Unit unit)
         {
             if (!unit) return false;
-            WhiteCall("ProbeAirReach", unit);
+            CallCreature("ProbeAirReach", unit);
             BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
             return (bool)typeof(ShodaiCreature).GetField("airCanClaw", flags).GetValue(creature) || (bool)typeof(ShodaiCreature).GetField("airCanBite", flags).GetValue(creature);
         }

@@ -44,10 +44,10 @@ namespace BraneVio.ValdaLor
             while (delayed++ < 1000 && subject.GetComponent<ShodaiCreature>() == null) yield return null;
             creature = subject.GetComponent<ShodaiCreature>();
             yield return null; yield return null;
-            if (System.Environment.GetCommandLineArgs().Contains("--scale-check")) CheckScaleForty(); if (System.Environment.GetCommandLineArgs().Contains("--showa-look")) CheckShowaAppearance();
+            if (System.Environment.GetCommandLineArgs().Contains("--scale-check")) CheckScaleEighty(); if (System.Environment.GetCommandLineArgs().Contains("--showa-look")) CheckShowaAppearance();
             Check(creature != null && creature.Visual.GetComponent<Animation>().GetClip("Walk_Heavy_5sPerStep_InPlace") != null, "walk clip survives deletion of earlier placement");
             Check(creature != null && creature.Parts.Count >= 25, "anatomical collision boxes=" + creature.Parts.Count);
-            Check(subject.data.health == 2500000f && subject.data.maxHealth == 2500000f, "HP=2500000");
+            Check(subject.data.health == ShodaiPlugin.Health && subject.data.maxHealth == ShodaiPlugin.Health, "HP=2500000");
             // The subject's mass is measured against the spawned Ice Giant, not the predicted
             // value. For example, a 1000 ice total requires 10000 within 0.0001 of the ratio.
             Check(Mathf.Abs(subject.GetComponentInChildren<RigidbodyHolder>().AllRigs.Sum(r => r.mass) / actualIceMass - 10f) < .0001f, "native body mass API=10x Ice Giant");
@@ -66,9 +66,9 @@ namespace BraneVio.ValdaLor
             bigger.FreezeBody(); Check(!ShodaiCreature.Eligible(bigger), "larger unit excluded");
             // Health is raised to 50000 so the roar pulses cannot kill the attacker before the
             // pulse count is read.
-            var wobA = new Vector3(38, Ground(new Vector3(38, 0, 7)), 7); var attacker = Spawn(ShodaiPlugin.Wobbler, wobA, Team.Blue, 1); attacker.data.health = attacker.data.maxHealth = 50000;
+            var attackerPosition = new Vector3(38, Ground(new Vector3(38, 0, 7)), 7); var attacker = Spawn(ShodaiPlugin.Wobbler, attackerPosition, Team.Blue, 1); attacker.data.health = attacker.data.maxHealth = 50000;
             // The target stands 6 units left of the attacker, on ground height.
-            var loneWob = wobA + Vector3.left * 6; loneWob.y = Ground(loneWob); var target = Spawn(ShodaiPlugin.Wobbler, loneWob, Team.Red, 1); target.data.health = target.data.maxHealth = 50000; target.FreezeBody(); target.gameObject.AddComponent<TraitTargetLock>();
+            var targetPosition = attackerPosition + Vector3.left * 6; targetPosition.y = Ground(targetPosition); var target = Spawn(ShodaiPlugin.Wobbler, targetPosition, Team.Red, 1); target.data.health = target.data.maxHealth = 50000; target.FreezeBody(); target.gameObject.AddComponent<TraitTargetLock>();
             // Entering battle starts the roar. The counter proves that attack actions are
             // suppressed, not merely ignored.
             var before = attacker.data.mainRig.position; int nativeAttackCalls = 0; Action<Vector3, Rigidbody, Vector3> count = (d,r,p)=>nativeAttackCalls++; attacker.AddAttackAction(count); ServiceLocator.GetService<GameStateManager>().EnterBattleState(); yield return new WaitForSeconds(.5f);
@@ -155,7 +155,7 @@ namespace BraneVio.ValdaLor
             creature.Body.constraints = RigidbodyConstraints.FreezeRotation; creature.HoldMovement = false;
             CheckCoverage();
             // Restores full HP, since the hits above drained the subject.
-            subject.data.health = subject.data.maxHealth = 2500000;
+            subject.data.health = subject.data.maxHealth = ShodaiPlugin.Health;
             Capture("trait_preview.png"); Capture("trait_colliders.png", true); Record("SUITE_PASS"); running = false;
             // With --hitbox-only the run quits before the demo.
             if (System.Environment.GetCommandLineArgs().Contains("--hitbox-only")) { Application.Quit(0); yield break; }

@@ -69,7 +69,7 @@ public sealed partial class ShodaiTest : MonoBehaviour
         yield return new WaitForSeconds(8.3f);
 
         creature.HoldMovement = true;
-        WhiteCall("CancelGroundAttackForAir", new object[0]);
+        CallCreature("CancelGroundAttackForAir", new object[0]);
         Check(!creature.Roaring && creature.RoarCount == 2 && !roarAudio.isPlaying, "supplied obstruction sound and action finish without repeating");
         front = creature.Body.position + subject.transform.forward * 130f;
         front.y = Ground(front);
@@ -90,7 +90,7 @@ public sealed partial class ShodaiTest : MonoBehaviour
         ShodaiStepAudio.Clip.GetData(samples, 0);
         // The 1.4 factor is the one-shot scale, so the peak times volume times 1.4 must still stay
         // below 1.
-        Check(samples.Max(v => Mathf.Abs(v)) * stepAudio.volume * 1.4f < 1f, "forty percent footstep gain retains individual-sound headroom");
+        Check(samples.Max(v => Mathf.Abs(v)) * stepAudio.volume * ShodaiStepAudio.VolumeScale < 1f, "forty percent footstep gain retains individual-sound headroom");
         Check(stepAudio.spatialBlend == 1f && stepAudio.minDistance == 18f && stepAudio.maxDistance == 220f, "footstep distance and 3D positioning stay unchanged");
         float lastFootSoundTime = creature.LastFootSoundTime;
         yield return new WaitForSeconds(5.1f);
@@ -100,7 +100,7 @@ public sealed partial class ShodaiTest : MonoBehaviour
         Check(creature.FootSoundEvents == footSoundEvents + 2 && Mathf.Abs(creature.LastFootSoundTime - lastFootSoundTime - 5f) < 0.05f, "boosted footsteps retain five-second cadence without duplicate sounds");
         creature.HoldMovement = true;
         SetProbeField(creature, "whiteTarget", target);
-        WhiteCall("BeginWhiteHeat", new object[0]);
+        CallCreature("BeginWhiteHeat", new object[0]);
         SetProbeField(creature, "<WhiteHeatTime>k__BackingField", 16f);
         yield return new WaitForSeconds(0.6f);
 
@@ -146,7 +146,7 @@ public sealed partial class ShodaiTest : MonoBehaviour
         renderTexture.Release();
         Destroy(renderTexture);
         Destroy(readback);
-        WhiteCall("CancelWhiteHeat", new object[0]);
+        CallCreature("CancelWhiteHeat", new object[0]);
         yield return new WaitForSeconds(0.1f);
 
         Check(FindObjectsOfType<WhiteHeatVfx>().Length == 0, "brighter ray resources clean up on interruption");
@@ -185,12 +185,12 @@ public sealed partial class ShodaiTest : MonoBehaviour
         Unit airborne = Spawn(ShodaiPlugin.Wobbler, new Vector3(8f, Ground(new Vector3(8f, 0f, 0f)) + 20f, 0f), Team.Blue, 1f);
         yield return new WaitForSeconds(0.4f);
 
-        foreach (Unit first in new Unit[] { enemy, ally, airborne })
+        foreach (Unit unit in new Unit[] { enemy, ally, airborne })
         {
-            first.data.health = first.data.maxHealth = 1e+06f;
-            first.gameObject.AddComponent<TraitTargetLock>();
-            if (first.api != null)
-                first.api.SetActive(false);
+            unit.data.health = unit.data.maxHealth = 1e+06f;
+            unit.gameObject.AddComponent<TraitTargetLock>();
+            if (unit.api != null)
+                unit.api.SetActive(false);
         }
         ServiceLocator.GetService<GameStateManager>().EnterBattleState();
         Time.timeScale = 1f;
@@ -227,8 +227,8 @@ public sealed partial class ShodaiTest : MonoBehaviour
         yield return new WaitForSeconds(0.1f);
 
         Check(wave == null, "wave is removed at maximum range");
-        foreach (Unit first in new Unit[] { enemy, ally, airborne, lateEnemy })
-            first.gameObject.SetActive(false);
+        foreach (Unit unit in new Unit[] { enemy, ally, airborne, lateEnemy })
+            unit.gameObject.SetActive(false);
         List<Unit> crowd = new List<Unit>();
         for (int i = 0; i < 128; i++)
         {

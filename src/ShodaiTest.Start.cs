@@ -22,12 +22,12 @@ namespace BraneVio.ValdaLor
             File.AppendAllText(Root+"trait_report.txt", s+"\n");
             ShodaiPlugin.Log.LogInfo(s);
         }
-        private string last;
+        private string lastCommand;
         private IEnumerator Start()
         {
-            // Seeding last from the command file already on disk keeps a command left over from an
+            // Seeding lastCommand from the command file already on disk keeps a command left over from an
             // earlier run from firing again on startup.
-            if(File.Exists(Root+"trait_command.txt")) last=File.ReadAllText(Root+"trait_command.txt").Trim();
+            if(File.Exists(Root+"trait_command.txt")) lastCommand=File.ReadAllText(Root+"trait_command.txt").Trim();
             Application.runInBackground=true;
             Record("READY scene="+SceneManager.GetActiveScene().name);
             if(Environment.GetCommandLineArgs().Contains("--trait-suite"))
@@ -176,7 +176,7 @@ namespace BraneVio.ValdaLor
             // The ordinary preview is its square size times the blueprint's sizeMultiplier.
             Check(Mathf.Abs(display.localScale.x-normalSquare.Size.x*ShodaiPlugin.Wobbler.sizeMultiplier)<0.01f,"switching to ordinary unit restores original preview scale");
             Check(ShodaiPlugin.Blueprint.UnitBase.GetComponent<Unit>().PlacementSquare.Size==sourceSquare.Size,"shared native tree-giant prefab is unchanged");
-            Check(creature.Parts.Count==28&&subject.data.maxHealth==2500000f&&ShodaiPlugin.Blueprint.forceCost==1000000u,"body colliders health and million price remain unchanged");
+            Check(creature.Parts.Count==28&&subject.data.maxHealth==ShodaiPlugin.Health&&ShodaiPlugin.Blueprint.forceCost==1000000u,"body colliders health and million price remain unchanged");
             ServiceLocator.GetService<Landfall.TABS.GameState.GameStateManager>().EnterBattleState();
             Time.timeScale=1f;
             yield return new WaitForSeconds(0.3f);
@@ -223,8 +223,8 @@ namespace BraneVio.ValdaLor
             string command=File.ReadAllText(path).Trim();
             // A command runs only when the file text changes, so repeating the same command needs
             // different text written in between.
-            if(command==last) return;
-            last=command;
+            if(command==lastCommand) return;
+            lastCommand=command;
             try
             {
                 if(command=="map") LoadMap();
@@ -271,7 +271,7 @@ namespace BraneVio.ValdaLor
             }
             throw new Exception("No ground at "+p);
         }
-        private void CheckScaleForty()
+        private void CheckScaleEighty()
         {
             GameObject copy=ShodaiPlugin.CloneVisual();
             copy.transform.SetPositionAndRotation(creature.Visual.transform.position,creature.Visual.transform.rotation);
@@ -280,7 +280,7 @@ namespace BraneVio.ValdaLor
             copy.transform.localScale=creature.Visual.transform.lossyScale/1.8f;
             Bounds scaled=Geometry.Measure(creature.Visual);
             Bounds baseline=Geometry.Measure(copy);
-            Check(Mathf.Abs(scaled.size.y/ShodaiPlugin.WobblerHeight-25.2f)<0.002f,"actual neutral height is 25.2 Wobblers height="+scaled.size.y.ToString("R"));
+            Check(Mathf.Abs(scaled.size.y/ShodaiPlugin.WobblerHeight-ShodaiPlugin.HeightInWobblers)<0.002f,"actual neutral height is 25.2 Wobblers height="+scaled.size.y.ToString("R"));
             Check(Vector3.Distance(scaled.size,baseline.size*1.8f)<0.003f,"rendered width height and length all increased by 80 percent");
             // ToDictionary throws if two bones share a name.
             Dictionary<string,Transform> bones=copy.GetComponentsInChildren<Transform>().ToDictionary(t=>t.name);

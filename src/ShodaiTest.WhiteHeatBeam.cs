@@ -31,9 +31,9 @@ namespace BraneVio.ValdaLor
             // for the whole capture.
             creature.HoldMovement = true;
             // The target stands 170 m straight ahead, snapped to the ground height at that point.
-            Vector3 facing = creature.Body.position + subject.transform.forward * 170f;
-            facing.y = Ground(facing);
-            targetUnit = Spawn(ShodaiPlugin.IceGiant, facing, Team.Red);
+            Vector3 targetPosition = creature.Body.position + subject.transform.forward * 170f;
+            targetPosition.y = Ground(targetPosition);
+            targetUnit = Spawn(ShodaiPlugin.IceGiant, targetPosition, Team.Red);
             // Health this large means no hit can kill the target, so any damage shows up as health
             // below max.
             targetUnit.data.maxHealth = targetUnit.data.health = 1000000f;
@@ -45,7 +45,7 @@ namespace BraneVio.ValdaLor
                 // (i - 2.5) * 2.1 spreads the six dummies from -5.25 m to +5.25 m across the line
                 // of fire, 3 m past the target.
                 dummies[i] = Spawn(ShodaiPlugin.Wobbler,
-                    facing + subject.transform.right * ((i - 2.5f) * 2.1f) + subject.transform.forward * 3f,
+                    targetPosition + subject.transform.right * ((i - 2.5f) * 2.1f) + subject.transform.forward * 3f,
                     Team.Red);
                 dummies[i].data.health = dummies[i].data.maxHealth = 100000f;
             }
@@ -59,36 +59,36 @@ namespace BraneVio.ValdaLor
             Time.timeScale = 1f;
 
             // Counter threshold coverage is checked without running the 30s coroutine.
-            WhiteCall("ResetWhiteHeatBattle");
+            CallCreature("ResetWhiteHeatBattle");
             // A full ground chain is attack indices 0 to 4. Two chains stay below the three-chain
             // threshold.
             for (int loop = 0; loop < 2; loop++)
                 for (int index = 0; index < 5; index++)
-                    WhiteCall("GroundAttackCompleted", index);
-            Check(creature.GroundRounds == 2 && !(bool)WhiteCall("WantsWhiteHeat"),
+                    CallCreature("GroundAttackCompleted", index);
+            Check(creature.GroundRounds == 2 && !(bool)CallCreature("WantsWhiteHeat"),
                 "two full ground chains do not trigger ultimate");
-            for (int index = 0; index < 5; index++) WhiteCall("GroundAttackCompleted", index);
-            Check(creature.GroundRounds == 3 && (bool)WhiteCall("WantsWhiteHeat"),
+            for (int index = 0; index < 5; index++) CallCreature("GroundAttackCompleted", index);
+            Check(creature.GroundRounds == 3 && (bool)CallCreature("WantsWhiteHeat"),
                 "three full ground chains qualify");
-            WhiteCall("ResetWhiteHeatBattle");
+            CallCreature("ResetWhiteHeatBattle");
             // A full air chain is indices 0 and 1. Four chains stay below the five-chain
             // threshold.
             for (int loop = 0; loop < 4; loop++)
             {
-                WhiteCall("AirAttackCompleted", 0);
-                WhiteCall("AirAttackCompleted", 1);
+                CallCreature("AirAttackCompleted", 0);
+                CallCreature("AirAttackCompleted", 1);
             }
-            Check(creature.AirRounds == 4 && !(bool)WhiteCall("WantsWhiteHeat"),
+            Check(creature.AirRounds == 4 && !(bool)CallCreature("WantsWhiteHeat"),
                 "four full air chains do not trigger ultimate");
-            WhiteCall("AirAttackCompleted", 0);
-            WhiteCall("AirAttackCompleted", 1);
-            Check(creature.AirRounds == 5 && (bool)WhiteCall("WantsWhiteHeat"),
+            CallCreature("AirAttackCompleted", 0);
+            CallCreature("AirAttackCompleted", 1);
+            Check(creature.AirRounds == 5 && (bool)CallCreature("WantsWhiteHeat"),
                 "five full air chains qualify");
 
             // Exactly 30 percent does not activate and clears; just below activates once.
-            WhiteCall("ResetWhiteHeatBattle");
+            CallCreature("ResetWhiteHeatBattle");
             subject.data.health = subject.data.maxHealth * 0.30f;
-            Check(!(bool)WhiteCall("WantsWhiteHeat"), "exactly 30 percent HP is above the strict low-health trigger");
+            Check(!(bool)CallCreature("WantsWhiteHeat"), "exactly 30 percent HP is above the strict low-health trigger");
             // WantsWhiteHeat is not called here. The wait loop below checks that the creature
             // starts the attack on its own.
             subject.data.health = subject.data.maxHealth * 0.29f;
@@ -129,7 +129,7 @@ namespace BraneVio.ValdaLor
             Vector3 forward = subject.transform.forward;
             Vector3 right = subject.transform.right;
             Vector3 focus = creature.Body.position;
-            int active = 0, hits = 0;
+            int activeFrames = 0, hitFrames = 0;
             float driftMaximum = 0f;
             // 1416 frames at 24 fps is 59 s, which covers startup, the 30 s output window and
             // recovery.
@@ -139,7 +139,7 @@ namespace BraneVio.ValdaLor
                 yield return new WaitForEndOfFrame();
                 float t = frame / 24f;
                 if (t > 17f && t < 40f)
-                    targetLock.Shift(facing + right * (Mathf.Sin((t - 17f) * .22f) * 5f) - targetUnit.transform.position);
+                    targetLock.Shift(targetPosition + right * (Mathf.Sin((t - 17f) * .22f) * 5f) - targetUnit.transform.position);
                 // Read every frame because the mouth moves with the head.
                 Vector3 mouth = creature.WhiteHeatMouth;
                 if (t < 6f)
@@ -172,8 +172,8 @@ namespace BraneVio.ValdaLor
                     // keep the Giant's full rear silhouette, with the opposite
                     // firing line as an optical leading edge.
                     camera.fieldOfView = 49f;
-                    camera.transform.position = facing + right * 40f - forward * 28f + Vector3.up * 19f;
-                    camera.transform.LookAt(facing + Vector3.up * 5f);
+                    camera.transform.position = targetPosition + right * 40f - forward * 28f + Vector3.up * 19f;
+                    camera.transform.LookAt(targetPosition + Vector3.up * 5f);
                 }
                 else if (t < 51f)
                 {
@@ -223,8 +223,8 @@ namespace BraneVio.ValdaLor
                     // The 15–45 s span of WhiteHeatTime is 30 s, about 720 frames at 24 fps.
                     if (creature.WhiteHeatTime >= 15f && creature.WhiteHeatTime < 45f)
                     {
-                        active++;
-                        if (creature.WhiteHeatHasHit) hits++;
+                        activeFrames++;
+                        if (creature.WhiteHeatHasHit) hitFrames++;
                     }
                 }
                 // Logs every 144 frames, which is every 6 s.
@@ -247,25 +247,25 @@ namespace BraneVio.ValdaLor
             UnityEngine.Object.Destroy(renderTexture);
             UnityEngine.Object.Destroy(image);
             // 720 frames is expected, with a small tolerance for where the window starts and ends.
-            Check(active >= 716 && active <= 723, "sustained output lasts thirty seconds at 24fps frames=" + active);
-            Check(hits > 600 && driftMaximum < .001f, "head-bound origin and collision-synchronized feedback hitFrames=" + hits + " drift=" + driftMaximum);
+            Check(activeFrames >= 716 && activeFrames <= 723, "sustained output lasts thirty seconds at 24fps frames=" + activeFrames);
+            Check(hitFrames > 600 && driftMaximum < .001f, "head-bound origin and collision-synchronized feedback hitFrames=" + hitFrames + " drift=" + driftMaximum);
             Check(targetUnit.data.health == targetUnit.data.maxHealth &&
                   dummies.All(unit => unit.data.health == unit.data.maxHealth),
                 "full six-stage prototype deals zero damage");
             // Health is still at 29 percent here. Only the used flag stops the low-health trigger
             // from firing again.
             Check(!creature.WhiteHeating && creature.GroundRounds == 0 && creature.AirRounds == 0 &&
-                  !(bool)WhiteCall("WantsWhiteHeat"), "recovery clears counters and low-health trigger does not loop");
+                  !(bool)CallCreature("WantsWhiteHeat"), "recovery clears counters and low-health trigger does not loop");
 
             yield return new WaitForSeconds(0.4f);
             Check(FindObjectsOfType<WhiteHeatVfx>().Length == 0,
                 "residual steam and effects clean up after recovery");
             // Health goes back to full so only the ground-chain trigger can start the next run.
             subject.data.health = subject.data.maxHealth;
-            WhiteCall("ResetWhiteHeatBattle");
+            CallCreature("ResetWhiteHeatBattle");
             for (int loop = 0; loop < 3; loop++)
                 for (int index = 0; index < 5; index++)
-                    WhiteCall("GroundAttackCompleted", index);
+                    CallCreature("GroundAttackCompleted", index);
             yield return new WaitForSeconds(0.2f);
             Check(creature.WhiteHeating && creature.WhiteHeatTrigger == "three ground chains",
                 "ground chain threshold actually starts the controller");
@@ -279,17 +279,17 @@ namespace BraneVio.ValdaLor
             SetProbeField(creature, "<WhiteHeatTime>k__BackingField", 14.2f);
             SetProbeField(creature, "whiteYaw", 0f);
             SetProbeField(creature, "whitePitch", 0f);
-            WhiteCall("UpdateWhiteHeat");
-            Check(Mathf.Abs(creature.WhiteHeatDistance - 10000f) < 0.1f,
+            CallCreature("UpdateWhiteHeat");
+            Check(Mathf.Abs(creature.WhiteHeatDistance - ShodaiCreature.WhiteHeatRange) < 0.1f,
                 "maximum range is ten thousand metres");
             // Applies the reverse delta to put the target back at its earlier position.
             targetLock.Shift(anchor - AirTargets.Position(targetUnit));
-            WhiteCall("CancelWhiteHeat");
-            WhiteCall("ResetWhiteHeatBattle");
+            CallCreature("CancelWhiteHeat");
+            CallCreature("ResetWhiteHeatBattle");
             for (int loop = 0; loop < 5; loop++)
             {
-                WhiteCall("AirAttackCompleted", 0);
-                WhiteCall("AirAttackCompleted", 1);
+                CallCreature("AirAttackCompleted", 0);
+                CallCreature("AirAttackCompleted", 1);
             }
             yield return new WaitForSeconds(0.1f);
             Check(creature.WhiteHeating && creature.WhiteHeatTrigger == "five air chains",

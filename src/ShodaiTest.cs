@@ -36,7 +36,7 @@ namespace BraneVio.ValdaLor
         /// pose that later claw frames are compared against.
         /// </summary>
         private Quaternion jawRestRotation;
-        private Vector3 jawProbeRestHead;
+        private Vector3 headRestLocalPosition;
 
         private IEnumerator AirApproachSuite()
         {
@@ -53,15 +53,15 @@ namespace BraneVio.ValdaLor
             for (var i = 0; i < 1000 && subject.GetComponent<ShodaiCreature>() == null; i++) yield return null;
             creature = subject.GetComponent<ShodaiCreature>();
             creature.HoldMovement = true;
-            var path = typeof(ShodaiCreature).GetMethod("ResolveLeg", BindingFlags.Instance | BindingFlags.NonPublic);
+            var resolveLeg = typeof(ShodaiCreature).GetMethod("ResolveLeg", BindingFlags.Instance | BindingFlags.NonPublic);
             var legs = ((Array)typeof(ShodaiCreature).GetField("entries", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(creature));
-            var start = Ground(new Vector3(-16, 0, 0));
+            var groundY = Ground(new Vector3(-16, 0, 0));
             // Trigger box centred 0.25 above the ground at x = -16 and 10 tall. Its top is at
             // ground + 5.25 and its bottom at ground - 4.75, so it covers the spawn column and the
             // ground below it.
             var water = new GameObject("MaintainedFluid").AddComponent<BoxCollider>();
             water.isTrigger = true;
-            water.transform.position = new Vector3(-16, start + 0.25f, 0);
+            water.transform.position = new Vector3(-16, groundY + 0.25f, 0);
             water.size = new Vector3(80, 10, 80);
             water.gameObject.AddComponent<WaterSubmerge>().Setup(20, 90, 1);
             water.gameObject.AddComponent<ShodaiWaterObscurement>();
@@ -80,11 +80,11 @@ namespace BraneVio.ValdaLor
                 for (var k = 0; k < legs.Length; k++)
                 {
                     var e = legs.GetValue(k);
-                    var part = (BodyPart)path.Invoke(creature, new[] { e.GetType().GetField("Path").GetValue(e) });
+                    var part = (BodyPart)resolveLeg.Invoke(creature, new[] { e.GetType().GetField("Path").GetValue(e) });
                     // A leg counts as submerged only while the body itself has sunk more than 0.5
                     // below the starting ground height and the leg's bone sits lower than the
                     // body.
-                    var submerged = creature.Body.position.y < start - 0.5f && part.Bone.position.y < creature.Body.position.y;
+                    var submerged = creature.Body.position.y < groundY - 0.5f && part.Bone.position.y < creature.Body.position.y;
                     if (submerged)
                     {
                         framesUnderWater++;
@@ -146,13 +146,11 @@ namespace BraneVio.ValdaLor
             Shot("air_03_retarget_original_rider.png");
             Check(second == null || (second.data.health >= second.data.maxHealth && !second.data.isPanicked && second.data.panicTimer <= 0f), "normal non-flying target keeps Godzilla immunity without losing brain");
             if (flying != null) Check(!typeof(ShodaiCreature).GetMethod("SelectCombatEnemy", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(creature, new object[] { new[] { flying } }).Equals(flying), "generic flying target panics Godzilla");
-            Destroy(second == null ? Object.FindObjectsOfType<Unit>().FirstOrDefault(u => u.data != null && u.data.tags != null && u.data.tags.Any(t => t == ShodaiCreature.Tag)) : Object.FindObjectsOfType<Unit>().FirstOrDefault(u => u.data != null && u.data.tags != null && u.data.tags.Any(t => t == ShodaiCreature.Tag)));
+            Destroy(Object.FindObjectsOfType<Unit>().FirstOrDefault(u => u.data != null && u.data.tags != null && u.data.tags.Any(t => t == ShodaiCreature.Tag)));
             yield return null;
-            // Casting to Object makes the comparison use Unity's null semantics, so a destroyed
-            // home transform also counts as null.
-            if (first != null) Check(first && (Object)first.getHome == null && status(first) == 0, "dead target has no home or animation state");
+            if (first != null) Check(first && first.getHome == null && status(first) == 0, "dead target has no home or animation state");
             if (first != null) CheckSilentDestroyedTarget(first);
-            if (flying != null) Check(flying.data.health <= 0f, string.Concat("not safely left with returned flying original rider status=", status(flying), " speed=", flying.data.canSetSpeed, " immunity=", flying.data.immunityForSeconds, " panic=", flying.data.panicTimer, " scared=", flying.data.isPanicked, " terror=", flying.data.terrorOfOtherUnits, " teleport=", flying.agent == null ? -1 : flying.agent.enabled ? 1 : 0, " behaviours=", string.Join(",", flying.GetComponentsInChildren<MonoBehaviour>(true).Select(b => b.GetType().Name + (((Behaviour)b).enabled ? "+" : "-")).ToArray())));
+            if (flying != null) Check(flying.data.health <= 0f, string.Concat("not safely left with returned flying original rider status=", status(flying), " speed=", flying.data.canSetSpeed, " immunity=", flying.data.immunityForSeconds, " panic=", flying.data.panicTimer, " scared=", flying.data.isPanicked, " terror=", flying.data.terrorOfOtherUnits, " teleport=", flying.agent == null ? -1 : flying.agent.enabled ? 1 : 0, " behaviours=", string.Join(",", flying.GetComponentsInChildren<MonoBehaviour>(true).Select(b => b.GetType().Name + (b.enabled ? "+" : "-")).ToArray())));
             ShodaiPlugin.WaterAvailable = false;
             Record("AIR_APPROACH_PASS");
             // When ConsecutiveRun is set, the game keeps running so another suite can follow this
@@ -174,7 +172,7 @@ namespace BraneVio.ValdaLor
             var flying = bird.GetComponent<Flying>();
             Vector3 spot = bird.transform.position;
             var scaleField = typeof(Flying).GetField("agentHeightScale", BindingFlags.Instance | BindingFlags.NonPublic);
-            StatusComponent Status() => (StatusComponent)typeof(ShodaiCreature).GetField("direHowl", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(creature);
+            StatusComponent DireHowl() => (StatusComponent)typeof(ShodaiCreature).GetField("direHowl", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(creature);
             // Alternates the flyer between 15 above its spot with agent height scale 2 and its
             // spot with scale 0.01. Eight steps end on an odd step, so it finishes at the spot
             // with the small scale.
@@ -185,7 +183,7 @@ namespace BraneVio.ValdaLor
                 scaleField.SetValue(flying, i % 2 == 0 ? 2f : 0.01f);
                 yield return new WaitForFixedUpdate();
             }
-            Status().AddStatus(9999f);
+            DireHowl().AddStatus(9999f);
             for (var phase = 0; phase < 3; phase++)
             {
                 float before = -1;
@@ -207,16 +205,16 @@ namespace BraneVio.ValdaLor
                     }
                     // The baseline is sampled on the last step of the phase: step 1 in phase 0 and
                     // step 7 in the others.
-                    if (i == (phase == 0 ? 1 : 7)) before = Status().GetStatusAmount(Status().hitMemory);
+                    if (i == (phase == 0 ? 1 : 7)) before = DireHowl().GetStatusAmount(DireHowl().hitMemory);
                     // Checked on every step of every phase: the amount must stay below 10
                     // throughout.
-                    Check(Status().GetStatusAmount(Status().hitMemory) < 10f, "dishonored air oblivion has no damage grace");
+                    Check(DireHowl().GetStatusAmount(DireHowl().hitMemory) < 10f, "dishonored air oblivion has no damage grace");
                 }
                 // Worked bar: a baseline of 3 requires at least 4.45. Any baseline above 8.05 is
                 // capped at 9.5, and the unset value -1 gives 0.45.
-                Check(phase > 1 || Status().GetStatusAmount(Status().hitMemory) >= Mathf.Min(9.5f, before + 1.45f), "selected-air oblivion accrues");
+                Check(phase > 1 || DireHowl().GetStatusAmount(DireHowl().hitMemory) >= Mathf.Min(9.5f, before + 1.45f), "selected-air oblivion accrues");
                 Check(phase < 2 || bird.data.health <= 0f, "small grounded oblivion kills");
-                Check(phase < 2 || (bool)NavMesh.SamplePosition(bird.transform.position, out _, 5f, NavMesh.AllAreas), "selected-air death is NavMesh-safe");
+                Check(phase < 2 || NavMesh.SamplePosition(bird.transform.position, out _, 5f, NavMesh.AllAreas), "selected-air death is NavMesh-safe");
                 // Between phases the bird is restored to full health and lifted back to 15 with
                 // scale 2, so each phase starts from the raised pose before being lowered again.
                 if (phase < 2)
@@ -279,7 +277,7 @@ namespace BraneVio.ValdaLor
                 // the bite catch and throw checked below.
                 SetProbeField(creature, "airChainStep", scenario == 2 ? 1 : 0);
                 Vector3 front = creature.Visual.transform.TransformPoint(new Vector3(0, 5, 1.2f));
-                Vector3 delta = front - (Vector3)creature.Body.position;
+                Vector3 delta = front - creature.Body.position;
                 float angle = scenario == 0 ? 90 : scenario == 1 ? -90 : 180;
                 // The front point's horizontal offset is rotated about the vertical axis while its
                 // height is kept. An offset 1.2 ahead and 5 up becomes 1.2 to one side at plus or
@@ -320,7 +318,7 @@ namespace BraneVio.ValdaLor
                 Check(Vector3.Distance(origin, creature.Body.position) < 0.02f && maxStep < 0.35f, "gradual planted turn without teleport angle=" + angle + " maxStep=" + maxStep);
                 // RoarCount accumulates across all three scenarios, so only one roar may occur
                 // over the whole suite.
-                Check(creature.RoarCount == 1 && creature.ChaseSpeedMultiplier == 1.75f, "turning keeps air priority speed and no blocked roar");
+                Check(creature.RoarCount == 1 && creature.ChaseSpeedMultiplier == ShodaiCreature.AirChaseSpeedMultiplier, "turning keeps air priority speed and no blocked roar");
                 if (scenario < 2)
                 {
                     deadline = Time.time + 5;
@@ -392,11 +390,11 @@ namespace BraneVio.ValdaLor
                 yield return CheckPursuit(bird, busySpeed, "mature counter run " + i, wasFacingSuppressed);
             }
             yield return new WaitForSeconds(1.25f);
-            var stamina = typeof(ShodaiCreature).GetMethod("TakePursuitStamina", BindingFlags.Instance | BindingFlags.NonPublic);
+            var takeStamina = typeof(ShodaiCreature).GetMethod("TakePursuitStamina", BindingFlags.Instance | BindingFlags.NonPublic);
             bool exhausted = false;
             // Drains one unit per call until TakePursuitStamina reports it could not pay. The
             // limit is 2000 calls, after which exhausted stays false and the check fails.
-            for (var i = 0; i < 2000 && !exhausted; i++) exhausted = !(bool)stamina.Invoke(creature, new object[] { 1 });
+            for (var i = 0; i < 2000 && !exhausted; i++) exhausted = !(bool)takeStamina.Invoke(creature, new object[] { 1 });
             Check(exhausted && creature.AirPursuitExhausted && CurrentStatus() == 0, "mature air pursuit reaches true exhaustion");
             pin.Shift(Vector3.zero);
             creature.ScanForEnemies();
@@ -405,7 +403,7 @@ namespace BraneVio.ValdaLor
             yield return new WaitForSeconds(2.6f);
             Check(!creature.AirPursuitExhausted, "exhaustion has a 2.5-second recovery run");
             // A single oversized drain after recovery must put the creature back into exhaustion.
-            stamina.Invoke(creature, new object[] { 99999 });
+            takeStamina.Invoke(creature, new object[] { 99999 });
             Check(creature.AirPursuitExhausted, "exhaustion remains despite later wobbling");
             Capture("pursuit_04_omv_air_wobble_exhausted.png");
             Destroy(bird);
@@ -636,7 +634,7 @@ namespace BraneVio.ValdaLor
             // The throw must lift the bird's agent more than 8 above where the catch window began.
             Check((bird.agent.position - launch).y > 8, "throw clears the 5-meter channel");
             Check(creature.Body.isKinematic, "throw keeps living air knockback immunity");
-            Check(((RagdollPart)bird.data.mainRig.GetComponentInChildren<RagdollPart>()).followCollider, "surviving throw repairs avatar state");
+            Check(bird.data.mainRig.GetComponentInChildren<RagdollPart>().followCollider, "surviving throw repairs avatar state");
             Shot("air_05_catch_and_throw.png");
 
             var dead2 = Spawn(ShodaiPlugin.Wobbler, bird.transform.position + Vector3.right * 4, Team.Blue, 1f);
@@ -758,7 +756,7 @@ namespace BraneVio.ValdaLor
             yield return new WaitForFixedUpdate();
             Transform animatorJaw = creature.Head.Find("jaw");
             jawRestRotation = animatorJaw.localRotation;
-            jawProbeRestHead = creature.Head.localPosition;
+            headRestLocalPosition = creature.Head.localPosition;
             Vector3 jawRestScale = jawProbe.jaw.localScale;
             Check(Quaternion.Angle(animatorJaw.localRotation, jawRestRotation) < 0.01f,
                 "claw jaw probe leaves firing jaw at rest");
@@ -768,7 +766,7 @@ namespace BraneVio.ValdaLor
             Transform peakJaw = null;
             float peakAngle = 0;
             float peakHeadDelta = 0;
-            var property = typeof(ShodaiCreature).GetProperty("AirClawAnimationProgress");
+            var progressProperty = typeof(ShodaiCreature).GetProperty("AirClawAnimationProgress");
             int previousClawCount = creature.AirClawCount;
             float previousDamage = creature.LastAirClawDamage;
             double castEnd = 0;
@@ -784,7 +782,7 @@ namespace BraneVio.ValdaLor
                 challenge.ForceChallenge(target, subject, 1);
                 int phase = (int)phaseField.GetValue(creature);
                 // In phase 5 the extension is zeroed again whenever progress reads as a float.
-                if (phase == 5 && property.GetValue(creature, null) is float) jawExtensionProperty.SetValue(jawProbe, 0f, null);
+                if (phase == 5 && progressProperty.GetValue(creature, null) is float) jawExtensionProperty.SetValue(jawProbe, 0f, null);
                 if (phase >= 3 && phase <= 5)
                 {
                     // The label carries the milliseconds since the previous claw frame, and 0 on
@@ -800,14 +798,14 @@ namespace BraneVio.ValdaLor
                         Shot("air_08_claw_biting_close.png");
                     }
                     lastFrame = Time.timeAsDouble;
-                    float animationProgress = (float)property.GetValue(creature, null);
+                    float animationProgress = (float)progressProperty.GetValue(creature, null);
                     Quaternion jawRotation = animatorJaw.localRotation;
                     bool rotatedJaw = Quaternion.Angle(jawRotation, jawRestRotation) >= 0.05f;
-                    if (!rotatedJaw && jawProbeRestHead.z - creature.Head.localPosition.z >= 0.15f)
+                    if (!rotatedJaw && headRestLocalPosition.z - creature.Head.localPosition.z >= 0.15f)
                     {
-                        Quaternion probeInverse = Quaternion.Inverse(creature.Head.localRotation);
+                        Quaternion headInverse = Quaternion.Inverse(creature.Head.localRotation);
                         Quaternion restInverse = Quaternion.Inverse(jawRestRotation);
-                        Vector3 jawAxis = probeInverse * creature.Head.lossyScale.normalized;
+                        Vector3 jawAxis = headInverse * creature.Head.lossyScale.normalized;
                         Vector3 restAxis = restInverse * creature.Head.lossyScale.normalized;
                         Vector3 mouthAxis = Vector3.Lerp(restAxis, jawAxis, animationProgress);
                         jawAxis.y = restAxis.y = mouthAxis.y = 0;
@@ -864,15 +862,15 @@ namespace BraneVio.ValdaLor
                         // Apply(1) is called a second time before the same values are checked
                         // again below. This shows a second application leaves the multipliers and
                         // the 4.375 ratio unchanged.
-                        Check(creature.ChaseSpeedMultiplier == 1.75f
-                            && creature.ChaseLockSpeedMultiplier == 1.75f
+                        Check(creature.ChaseSpeedMultiplier == ShodaiCreature.AirChaseSpeedMultiplier
+                            && creature.ChaseLockSpeedMultiplier == ShodaiCreature.AirChaseSpeedMultiplier
                             && creature.ChargeLockSpeedMultiplier == 3.5f
                             && creature.CombatSightMultiplier == 2.1f
                             && Mathf.Abs(target.data.maxSpeed / creature.BaseChaseSpeed - 4.375f) < 0.01f,
                             "fully committed non-retreating Godzilla inherits complete bas speed and detection");
                         AirBosses.Apply(1);
-                        Check(creature.ChaseSpeedMultiplier == 1.75f
-                            && creature.ChaseLockSpeedMultiplier == 1.75f
+                        Check(creature.ChaseSpeedMultiplier == ShodaiCreature.AirChaseSpeedMultiplier
+                            && creature.ChaseLockSpeedMultiplier == ShodaiCreature.AirChaseSpeedMultiplier
                             && creature.ChargeLockSpeedMultiplier == 3.5f
                             && creature.CombatSightMultiplier == 2.1f
                             && Mathf.Abs(target.data.maxSpeed / creature.BaseChaseSpeed - 4.375f) < 0.01f,
@@ -881,7 +879,7 @@ namespace BraneVio.ValdaLor
                         // The victim spawns and its rider is captured before the modifier is
                         // removed, so the later check can compare the same rider instance.
                         var victim = Spawn(ShodaiPlugin.TreeGiant, subject.transform.position + Vector3.right * 3, Team.Blue, 1f);
-                        var victimRider = (Object)victim.data.mainRig.GetComponentInChildren<RagdollRider>();
+                        var victimRider = victim.data.mainRig.GetComponentInChildren<RagdollRider>();
                         // Removing the modifier must return every multiplier to exactly 1 and the
                         // speed ratio to the 2.5 baseline.
                         AirBosses.Apply(0);
@@ -890,7 +888,7 @@ namespace BraneVio.ValdaLor
                             && Mathf.Abs(target.data.maxSpeed / creature.BaseChaseSpeed - 2.5f) < 0.01f,
                             "missing committed modifier exactly removes ratio, detection, and air tokens");
                         AirBosses.Apply(1);
-                        Check(creature.ChaseSpeedMultiplier == 1.75f && creature.ChaseLockSpeedMultiplier == 1.75f
+                        Check(creature.ChaseSpeedMultiplier == ShodaiCreature.AirChaseSpeedMultiplier && creature.ChaseLockSpeedMultiplier == ShodaiCreature.AirChaseSpeedMultiplier
                             && creature.ChargeLockSpeedMultiplier == 3.5f
                             && creature.CombatSightMultiplier == 2.1f
                             && Mathf.Abs(target.data.maxSpeed / creature.BaseChaseSpeed - 4.375f) < 0.01f,
@@ -909,15 +907,15 @@ namespace BraneVio.ValdaLor
 
                         target.data.health = 0;
                         yield return null;
-                        Check(target && (Object)target.getHome == null && status(target) == 0,
+                        Check(target && target.getHome == null && status(target) == 0,
                             "target death during grace releases animation and return");
                         if (target) Destroy(target);
                         yield return new WaitForSeconds(0.2f);
-                        Check(creature.RoarCount == 1 && creature.ChaseSpeedMultiplier == 1.75f,
+                        Check(creature.RoarCount == 1 && creature.ChaseSpeedMultiplier == ShodaiCreature.AirChaseSpeedMultiplier,
                             "post-release relapse cannot double a single target's buff");
                         yield return new WaitForSeconds(0.35f);
                         Check((victim.data.challengeComponent as ChallengeComponent).currentSetting == ChallengeSetting.Opponent
-                            && (victimRider == null || (Object)victim.data.mainRig.GetComponentInChildren<RagdollRider>() == victimRider),
+                            && (victimRider == null || victim.data.mainRig.GetComponentInChildren<RagdollRider>() == victimRider),
                             "other enemy stays challengeable with its remount survivor");
                         victim.gameObject.SetActive(false);
                         creature.HoldMovement = false;
@@ -938,7 +936,7 @@ namespace BraneVio.ValdaLor
                 }
                 else
                 {
-                    if (!NearOfficer(target)) CheckAirPoseCoverage("T/chase/chase-lock " + phase);
+                    if (!InAirReach(target)) CheckAirPoseCoverage("T/chase/chase-lock " + phase);
                     if ((int)typeof(ShodaiCreature).GetField("airChainStep",
                         BindingFlags.Instance | BindingFlags.NonPublic).GetValue(creature) == 1)
                     {
@@ -984,21 +982,21 @@ namespace BraneVio.ValdaLor
                 "catch marker is a fixture-backed descending 58-degree mouth");
             Vector3 throwRest = target.agent.position;
             Vector3 start = creature.Body.position;
-            bool drift = true;
+            bool heldSteady = true;
             Vector3 driftRest = Vector3.zero;
             for (int i = 0; i < 4; i++)
             {
                 yield return new WaitForFixedUpdate();
-                drift &= Vector3.Distance(creature.Body.position, start) < 0.02f;
-                drift &= Vector3.Distance(target.transform.TransformPoint(driftRest), throwRest) < 0.02f;
-                drift &= catchProbe.jaw.parent != null && target.agent.transform.IsChildOf(catchProbe.jaw.parent);
-                drift &= catchProbe.jaw.parent.root.IsChildOf(creature.Head);
+                heldSteady &= Vector3.Distance(creature.Body.position, start) < 0.02f;
+                heldSteady &= Vector3.Distance(target.transform.TransformPoint(driftRest), throwRest) < 0.02f;
+                heldSteady &= catchProbe.jaw.parent != null && target.agent.transform.IsChildOf(catchProbe.jaw.parent);
+                heldSteady &= catchProbe.jaw.parent.root.IsChildOf(creature.Head);
                 // The offset is captured after the checks, so each step compares with the agent
                 // offset from the step before. On the first step it is zero, which compares
                 // against the target's own origin.
                 driftRest = target.transform.InverseTransformPoint(target.agent.position);
             }
-            Check(drift, "catch/throw windup holds Godzilla position and target contact");
+            Check(heldSteady, "catch/throw windup holds Godzilla position and target contact");
             yield return new WaitForFixedUpdate();
             Check(creature.AirBiteCount == 1 && creature.LastAirCatchRaw, "bite catches target");
             Check(target.health != null && target.health.health == 500000, "catching air target deals no damage");
@@ -1010,7 +1008,7 @@ namespace BraneVio.ValdaLor
             Check((target.agent.position - new Vector3(-12, Ground(new Vector3(-12, 0, 0)) + 10, 2)).y > 8,
                 "catch throw clears the 5-meter bas channel");
             Check(creature.Body.isKinematic, "catch throw keeps living knockback immunity");
-            Check(((RagdollPart)target.data.mainRig.GetComponentInChildren<RagdollPart>()).followCollider,
+            Check(target.data.mainRig.GetComponentInChildren<RagdollPart>().followCollider,
                 "survivor state is repaired after catch throw");
             Shot("air_05_catch_and_throw.png");
             Destroy(target);

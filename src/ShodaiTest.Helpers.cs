@@ -81,7 +81,7 @@ namespace BraneVio.ValdaLor
         {
             Check(unit.GetComponentsInChildren<AudioSource>().All(s => !s.isPlaying), "destroyed target stays silent");
         }
-        private int status(Unit unit) => (int)unit.ContainerState;
+        private int status(Unit unit) => unit.ContainerState;
         private int CurrentStatus() => status(subject);
         /// <summary>Uses the creature's own reach probe: near means claws or mouth can land.</summary>
         private bool InAirReach(Unit unit)

@@ -124,7 +124,7 @@ namespace BraneVio.ValdaLor
 
             first.data.health = 0;
             first.health.ClearLastAttacker();
-            ((Destructible)first.health).MakeDestroyed();
+            first.health.MakeDestroyed();
             yield return new WaitForSeconds(0.1f);
             // Unity's overloaded comparison makes a destroyed object equal null. The exception
             // fires only when the unit still exists after 0.1 s with zero health, and it ends the
@@ -136,7 +136,7 @@ namespace BraneVio.ValdaLor
             second.data.health = second.data.maxHealth;
             flying.data.health = 0;
             flying.health.ClearLastAttacker();
-            ((Destructible)flying.health).MakeDestroyed();
+            flying.health.MakeDestroyed();
             yield return new WaitForSeconds(0.1f);
             if (second != null) second.getHome = subject.data.mainRig.GetComponentInChildren<Collider>().transform;
             Record("target_home=" + (second != null && second.getHome == subject.data.mainRig.GetComponentInChildren<Collider>().transform));
@@ -220,7 +220,7 @@ namespace BraneVio.ValdaLor
                 if (phase < 2)
                 {
                     bird.data.health = bird.data.maxHealth;
-                    ((Destructible)bird.health).ResetHealth();
+                    bird.health.ResetHealth();
                     flying.groundOffset = 15f;
                     scaleField.SetValue(flying, 2f);
                     bird.transform.position = spot + Vector3.up * 15f;
@@ -778,7 +778,7 @@ namespace BraneVio.ValdaLor
             while (Time.time < 12)
             {
                 yield return new WaitForFixedUpdate();
-                var challenge = target.data.challengeComponent as ChallengeComponent;
+                var challenge = target.data.challengeComponent;
                 challenge.ForceChallenge(target, subject, 1);
                 int phase = (int)phaseField.GetValue(creature);
                 // In phase 5 the extension is zeroed again whenever progress reads as a float.
@@ -898,11 +898,11 @@ namespace BraneVio.ValdaLor
                         // battery's base range. The values must therefore come from the same
                         // multiplication, not an accumulated one.
                         foreach (var battery in batteries)
-                            Check(battery.range == ((LegacyBossBatteryBase)battery).BaseRange * 1.5f,
+                            Check(battery.range == battery.BaseRange * 1.5f,
                                 "Godzilla 61 modifier October expands battery range");
                         AirBosses.Apply(0);
                         foreach (var battery in batteries)
-                            Check(battery.range == ((LegacyBossBatteryBase)battery).BaseRange,
+                            Check(battery.range == battery.BaseRange,
                                 "removing committed modifier percentage restores vanilla battery range");
 
                         target.data.health = 0;
@@ -914,7 +914,7 @@ namespace BraneVio.ValdaLor
                         Check(creature.RoarCount == 1 && creature.ChaseSpeedMultiplier == ShodaiCreature.AirChaseSpeedMultiplier,
                             "post-release relapse cannot double a single target's buff");
                         yield return new WaitForSeconds(0.35f);
-                        Check((victim.data.challengeComponent as ChallengeComponent).currentSetting == ChallengeSetting.Opponent
+                        Check(victim.data.challengeComponent.currentSetting == ChallengeSetting.Opponent
                             && (victimRider == null || victim.data.mainRig.GetComponentInChildren<RagdollRider>() == victimRider),
                             "other enemy stays challengeable with its remount survivor");
                         victim.gameObject.SetActive(false);

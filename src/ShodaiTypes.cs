@@ -30,7 +30,7 @@ namespace BraneVio.ValdaLor
                 if (speeds.TryGetValue(unit.data, out float speed)) unit.data.maxSpeed = level > 0 ? speed * ShodaiCreature.AirChaseSpeedMultiplier : speed;
                 if (unit.GetComponent<ShodaiCreature>() != null)
                     foreach (var battery in unit.GetComponentsInChildren<Battery>(true))
-                        battery.range = level > 0 ? ((LegacyBossBatteryBase)battery).BaseRange * 1.5f : ((LegacyBossBatteryBase)battery).BaseRange;
+                        battery.range = level > 0 ? battery.BaseRange * 1.5f : battery.BaseRange;
             }
             if (level <= 0) speeds.Clear();
         }
